@@ -286,7 +286,7 @@ namespace PepsimanMod.Components
             // The beam runs from just above the ground to 120 units up, well past fallHeight.
             beam.SetPosition(1, transform.position + Vector3.up * 120f);
 
-            ring = MakeLine("PepsiRing", ringMat, 49, 0.3f);
+            ring = MakeLine("PepsiRing", ringMat, 48, 0.3f);
             ring.loop = true;
             for (int i = 0; i < 48; i++)
             {

@@ -16,6 +16,14 @@ namespace PepsimanMod.Components
         public bool barrier;
 
         /// <summary>
+        /// Vending Apocalypse: a can that expires uncollected explodes on the server for this
+        /// damage. Zero, the prefab value, means an ordinary can that just vanishes.
+        /// </summary>
+        public float explodeDamage;
+        public GameObject explodeAttacker;
+        public TeamIndex explodeTeam;
+
+        /// <summary>
         /// Cleared on collection, before the destroy.
         /// </summary>
         private bool alive = true;
@@ -26,6 +34,22 @@ namespace PepsimanMod.Components
             if (!Application.isPlaying)
             {
                 return;
+            }
+            // Still alive here means nobody collected it: it expired.
+            if (alive && explodeDamage > 0f && NetworkServer.active)
+            {
+                new BlastAttack
+                {
+                    attacker = explodeAttacker,
+                    inflictor = gameObject,
+                    teamIndex = explodeTeam,
+                    position = transform.position,
+                    radius = ScepterValues.canExplosionRadius,
+                    falloffModel = BlastAttack.FalloffModel.None,
+                    baseDamage = explodeDamage,
+                    procCoefficient = 1f,
+                    attackerFiltering = AttackerFiltering.NeverHitSelf
+                }.Fire();
             }
             // Any destruction during play runs this, collected or not. On a client it runs when
             // the server's destroy arrives, so each client checks its own Pepsiman.
@@ -98,196 +122,6 @@ namespace PepsimanMod.Components
             // Driven by the shared Time.time, so all cans bob in step: ±0.15 m with a period of π
             // ≈ 3.1 s.
             transform.position = basePos + Vector3.up * (Mathf.Sin(Time.time * 2f) * bobHeight);
-        }
-    }
-
-    // Places Pepsiman's arrival machine visual under the pod's seat, set onto the ground
-    // below it, and swings its door open once the pod's own door has been released.
-    public class PepsiPodVisual : MonoBehaviour
-    {
-        // How far below the ground hit the machine's base is set.
-        private const float Sink = 0.040f;
-
-        /// <summary>
-        /// One buffer shared by every instance; at most 16 hits per cast are read.
-        /// </summary>
-        private static readonly RaycastHit[] hits = new RaycastHit[16];
-
-        // The pod hierarchy is logged once per session.
-        private static bool dumped;
-
-        private Transform door;
-        private GameObject vanillaDoor;
-        private float open;
-        private bool released;
-        private Transform visual;
-        private VehicleSeat seat;
-        private float drop = 1.1f;
-        private float startTime;
-        private bool reported;
-
-        public void Setup(Transform visualRoot, float drop = 1.1f)
-        {
-            this.drop = drop;
-            visual = visualRoot;
-            // Null when the visual has no PodDoor; the swing is then skipped.
-            door = FindDeep(visualRoot, "PodDoor");
-        }
-
-        private void Start()
-        {
-            startTime = Time.time;
-            if (!dumped)
-            {
-                dumped = true;
-                Dump(transform.root, 0);
-            }
-            ChildLocator locator = GetComponent<ChildLocator>();
-            // Without a Door child, released is never set and the machine's door stays shut.
-            Transform doorSocket = locator ? locator.FindChild("Door") : null;
-            if (doorSocket)
-            {
-                vanillaDoor = doorSocket.gameObject;
-            }
-            SurvivorPodController pod = GetComponentInParent<SurvivorPodController>();
-            if (pod)
-            {
-                seat = pod.vehicleSeat;
-            }
-        }
-
-        private void LateUpdate()
-        {
-            if (!visual)
-            {
-                return;
-            }
-            // Without a seat, this component's own position stands in.
-            Vector3 seatPos = seat && seat.seatPosition ? seat.seatPosition.position : transform.position;
-            // Without ground below, the machine hangs a fixed drop under the seat.
-            Vector3 basePos = seatPos + Vector3.down * drop;
-            bool grounded = FindGround(seatPos, out float groundY);
-            if (grounded)
-            {
-                basePos.y = groundY;
-            }
-            // Placed before measuring, since LowestPoint reads world bounds at the current
-            // position.
-            visual.position = basePos;
-            visual.rotation = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
-
-            // Move the machine so its lowest rendered point rests on the ground.
-            if (grounded && LowestPoint(out float lowestY))
-            {
-                // A ground hit at 10.00 gives groundY 9.96. A lowest point at 10.05 then moves the
-                // machine down by 0.09.
-                basePos.y += groundY - lowestY;
-                visual.position = basePos;
-            }
-            // Applied whether or not ground was found.
-            basePos.y -= PepsimanPlugin.PodLowerBy;
-            visual.position = basePos;
-
-            if (!reported && Time.time - startTime > 4f)
-            {
-                reported = true;
-                PepsimanPlugin.Log.LogInfo("[Pepsiman] pod placement: seat y " + seatPos.y.ToString("F2")
-                    + ", ground " + (grounded ? groundY.ToString("F2") : "not found")
-                    + ", machine base y " + basePos.y.ToString("F2")
-                    + ", fallback drop " + drop.ToString("F2")
-                    + ", lowered by " + PepsimanPlugin.PodLowerBy.ToString("F2"));
-            }
-        }
-
-        private bool LowestPoint(out float minY)
-        {
-            minY = float.MaxValue;
-            foreach (Renderer r in visual.GetComponentsInChildren<Renderer>())
-            {
-                if (r is ParticleSystemRenderer || r is TrailRenderer || r is LineRenderer)
-                {
-                    continue;
-                }
-                minY = Mathf.Min(minY, r.bounds.min.y);
-            }
-            return minY < float.MaxValue;
-        }
-
-        // Nearest world hit straight down from just above the seat, ignoring the pod itself.
-        private bool FindGround(Vector3 from, out float groundY)
-        {
-            groundY = 0f;
-            Transform root = transform.root;
-            // The cast starts 1.5 above the seat and reaches 12.5 below it. Hits come back
-            // unsorted, so the loop keeps the nearest.
-            int count = Physics.RaycastNonAlloc(from + Vector3.up * 1.5f, Vector3.down, hits, 14f,
-                LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
-            float best = float.MaxValue;
-            bool found = false;
-            for (int i = 0; i < count; i++)
-            {
-                if (hits[i].collider.transform.IsChildOf(root) || hits[i].distance >= best)
-                {
-                    continue;
-                }
-                best = hits[i].distance;
-                groundY = hits[i].point.y - Sink;
-                found = true;
-            }
-            return found;
-        }
-
-        // The pod's own door goes inactive when it is released; the machine's door then
-        // swings open over 0.6 s.
-        private void Update()
-        {
-            if (!released && vanillaDoor && !vanillaDoor.activeInHierarchy)
-            {
-                // Latched, so the machine's door keeps opening even if the pod's door comes back.
-                released = true;
-            }
-            if (released)
-            {
-                open = Mathf.MoveTowards(open, 1f, Time.deltaTime / 0.6f);
-            }
-            if (door)
-            {
-                door.localRotation = Quaternion.Euler(0f, 110f * Mathf.SmoothStep(0f, 1f, open), 0f);
-            }
-        }
-
-        private static void Dump(Transform t, int depth)
-        {
-            // Five levels at most, counting the root.
-            if (depth > 4)
-            {
-                return;
-            }
-            PepsimanPlugin.Log.LogInfo("[Pepsiman] pod tree: " + new string(' ', depth * 2) + t.name + " local=" + t.localPosition.ToString("F2") + " active=" + t.gameObject.activeSelf);
-            for (int i = 0; i < t.childCount; i++)
-            {
-                Dump(t.GetChild(i), depth + 1);
-            }
-        }
-
-        /// <summary>
-        /// Depth-first; the first match wins, the root itself included.
-        /// </summary>
-        private static Transform FindDeep(Transform t, string name)
-        {
-            if (t.name == name)
-            {
-                return t;
-            }
-            for (int i = 0; i < t.childCount; i++)
-            {
-                Transform found = FindDeep(t.GetChild(i), name);
-                if (found)
-                {
-                    return found;
-                }
-            }
-            return null;
         }
     }
 }

@@ -5,15 +5,6 @@ using UnityEngine;
 
 namespace PepsimanMod.Components
 {
-    // States may implement this to name the clip the animator plays for them, instead of
-    // relying on the state-type checks below.
-    public interface IPepsimanClip
-    {
-        string ClipName { get; }
-        // 0 = no fitting: play the clip at its natural length.
-        float FitSeconds { get; }
-    }
-
     // Drives the model's mecanim rig from the character's own state machines: locomotion,
     // air and landing from CharacterMotor, flinches from damage notifications, and action
     // clips from the live EntityState types. Root motion stays off — the physics motor owns

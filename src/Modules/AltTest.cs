@@ -270,7 +270,7 @@ namespace PepsimanMod.Modules
                     yield return new WaitForSeconds(0.3f);
                     PassiveKind seen = AltPassive.Of(body);
                     Log(key + ": passive reads as " + seen + ", armor " + armorBefore.ToString("F1") + " -> " + body.armor.ToString("F1") + ", jump power " + body.jumpPower.ToString("F1"));
-                    if (seen == PassiveKind.None) Fail(key + " was not detected by AltPassive");
+                    if (seen == PassiveKind.NeverStops) Fail(key + " was not detected by AltPassive");
                     if (seen == PassiveKind.CanCollector && body.armor >= armorBefore) Fail("Can Collector did not remove the Fizz armor");
 
                     g.UnsetSkillOverride(body, def, GenericSkill.SkillOverridePriority.Replacement);

@@ -88,7 +88,7 @@ namespace PepsimanMod.Modules
                 m.SetFloat("_EmPower", 2.5f);
             }
         }
-        public enum Shine { Default, Suit, Chrome }
+        public enum Shine { Default, Suit, Chrome, Matte }
 
         // Albedo + normal + Shine, the textured equivalent of MakeMaterial.
         public static Material MakeTexturedMaterial(Texture albedo, Texture normal = null,
@@ -147,10 +147,10 @@ namespace PepsimanMod.Modules
             return m;
         }
 
-        // Default leaves the material as MakeMaterial set it up.
+        // Default and Matte leave the material as MakeMaterial set it up, with no forced shine.
         private static void ApplyShine(Material m, Shine shine)
         {
-            if (shine == Shine.Default) {
+            if (shine == Shine.Default || shine == Shine.Matte) {
                 return;
             }
             bool chrome = shine == Shine.Chrome;

@@ -13,7 +13,7 @@ namespace PepsimanMod.Modules
         public static void Register()
         {
             // If the console does not exist yet, nothing is registered and nothing here retries.
-            if (!Console.instance)
+            if (!RoR2.Console.instance)
             {
                 PepsimanPlugin.Log.LogWarning("[Pepsiman] console not ready, dev commands not registered");
                 return;
@@ -32,13 +32,13 @@ namespace PepsimanMod.Modules
                     // Keys are lowercased, so names that differ only in case collide and the first
                     // one registered stays.
                     string key = attr.commandName.ToLower();
-                    if (Console.instance.concommandCatalog.ContainsKey(key)) continue;
+                    if (RoR2.Console.instance.concommandCatalog.ContainsKey(key)) continue;
                     // CreateDelegate throws if a marked method is not void(ConCommandArgs). That
                     // throw aborts registration of every command after it.
-                    Console.instance.concommandCatalog[key] = new Console.ConCommand
+                    RoR2.Console.instance.concommandCatalog[key] = new RoR2.Console.ConCommand
                     {
                         flags = attr.flags,
-                        action = (Console.ConCommandDelegate)Delegate.CreateDelegate(typeof(Console.ConCommandDelegate), methods[m]),
+                        action = (RoR2.Console.ConCommandDelegate)Delegate.CreateDelegate(typeof(RoR2.Console.ConCommandDelegate), methods[m]),
                         helpText = attr.helpText
                     };
                     count++;

@@ -1,5 +1,4 @@
 using PepsimanMod.Components;
-using PepsimanMod.SkillStates;
 using R2API;
 using RoR2;
 using RoR2.Skills;
