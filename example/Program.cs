@@ -35,3 +35,5 @@ while (!StandIn.Engine.quitRequested)
     }
     else if (lines.IsCompleted) break;
 }
+// The game closes as it does when it quits by itself (Application.quitting).
+StandIn.Engine.Shutdown();
