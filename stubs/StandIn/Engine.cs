@@ -100,7 +100,7 @@ namespace StandIn
         static void Wake(Component c)
         {
             if (c is not MonoBehaviour mb || mb.destroyed) return;
-            if (!mb.awoken) { mb.awoken = true; CallMessage(mb, "Awake"); }
+            if (!mb.awoken) { mb.awoken = true; mb.awokeFrame = frameCount; CallMessage(mb, "Awake"); }
             if (mb._enabled && !mb.destroyed && mb.gameObject.activeInHierarchy) CallMessage(mb, "OnEnable");
         }
         static void Sleep(Component c)
@@ -294,7 +294,7 @@ namespace StandIn
         static void Starts()
         {
             foreach (var b in behaviours.ToArray())
-                if (!b.started && b.awoken && !b.destroyed && b.isActiveAndEnabled)
+                if (!b.started && b.awoken && b.awokeFrame < frameCount && !b.destroyed && b.isActiveAndEnabled)
                 {
                     b.started = true;
                     if (CallMessage(b, "Start") is IEnumerator e) StartCoroutine(b, e);

@@ -3,7 +3,6 @@
 // BepInExPack's SaferAchievementManager event), installed per local user, body requirement, server trackers, Grant.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using RoR2.Achievements;
 using UnityEngine;
 
@@ -82,20 +81,11 @@ namespace RoR2
             onAchievementsRegistered?.Invoke();
         }
 
+        // Mods add their defs through the BepInExPack's SaferAchievementManager event.
         static void RaiseCollect(List<string> identifiers, Dictionary<string, AchievementDef> map, List<AchievementDef> defs)
         {
-            Type safer = typeof(AchievementManager).Assembly.GetType("RoR2BepInExPack.VanillaFixes.SaferAchievementManager");
-            if (safer == null) return;
-            object[] args = { identifiers, map, defs };
-            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
-            MethodInfo invoke = safer.GetMethod("InvokeCollectAchievementDefs", all);
-            if (invoke != null) { invoke.Invoke(null, args); return; }
-            if (safer.GetField("OnCollectAchievementDefs", all)?.GetValue(null) is Delegate handlers)
-                foreach (Delegate d in handlers.GetInvocationList())
-                {
-                    try { d.DynamicInvoke(args); }
-                    catch (Exception e) { Debug.LogError("Achievement collection handler failed: " + (e.InnerException ?? e)); }
-                }
+            try { RoR2BepInExPack.VanillaFixes.SaferAchievementManager.InvokeCollectAchievementDefs(identifiers, map, defs); }
+            catch (Exception e) { Debug.LogError("Achievement collection failed: " + e); }
         }
     }
 

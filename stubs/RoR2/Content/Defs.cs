@@ -97,7 +97,7 @@ namespace RoR2
                 foreach (SkinDef b in baseSkins) if (b && b != this) b.Apply(modelObject);
             CharacterModel.RendererInfo[] infos = skinDefParams ? skinDefParams.rendererInfos : null;
             if (infos == null || infos.Length == 0 || !modelObject) return;
-            CharacterModel model = modelObject.GetComponent<CharacterModel>() ?? modelObject.GetComponentInChildren<CharacterModel>(true);
+            CharacterModel model = modelObject.GetComponentInChildren<CharacterModel>(true);
             if (model) model.baseRendererInfos = (CharacterModel.RendererInfo[])infos.Clone();
             foreach (CharacterModel.RendererInfo info in infos)
                 if (info.renderer && info.defaultMaterial) info.renderer.sharedMaterial = info.defaultMaterial;

@@ -19,12 +19,7 @@ namespace RoR2
 
         internal static void Install()
         {
-            // Addressables (the engine's) asks this resolver for every key.
-            Type addressables = typeof(GameContent).Assembly.GetType("UnityEngine.AddressableAssets.Addressables");
-            Func<string, Type, object> resolver = (key, type) => Load(key, type);
-            const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
-            addressables?.GetField("resolver", flags)?.SetValue(null, resolver);
-            addressables?.GetProperty("resolver", flags)?.SetValue(null, resolver);
+            UnityEngine.AddressableAssets.Addressables.resolver = (key, type) => Load(key, type);
         }
 
         internal static UnityEngine.Object Load(string path, Type type)

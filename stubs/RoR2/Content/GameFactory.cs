@@ -221,7 +221,6 @@ namespace RoR2
             body.baseMoveSpeed = d.speed;
             body.baseJumpPower = 15f;
             body.baseJumpCount = n == "Merc" ? 2 : 1;
-            body.baseArmor = survivor ? 0f : 0f;
             body.portraitIcon = new Texture2D(4, 4) { name = "tex" + n + "Icon" };
             root.AddComponent<HealthComponent>();
             root.AddComponent<TeamComponent>().teamIndex = survivor ? TeamIndex.Player : TeamIndex.Monster;
