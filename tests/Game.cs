@@ -41,6 +41,17 @@ public sealed class Game
         }
     }
 
+    static readonly Lazy<string> scepter = new(() =>
+    {
+        string outDir = Path.Combine(Path.GetTempPath(), "pepsiman-scepter-" + Environment.ProcessId);
+        var (code, output) = Exec("dotnet", $"build \"{Path.Combine(Root(), "stubs", "Scepter", "AncientScepter.csproj")}\" -o \"{outDir}\"", null, 600);
+        if (code != 0) throw new Exception("scepter build failed:\n" + output);
+        return Path.Combine(outDir, "AncientScepter.dll");
+    });
+
+    /// <summary>Installs the Ancient Scepter mod (its stand-in) beside the plugins.</summary>
+    public void AddScepter() => File.Copy(scepter.Value, Path.Combine(Dir, "AncientScepter.dll"));
+
     /// <summary>Writes a config value before the start, as a player edits the .cfg file.</summary>
     public void Config(string section, string key, string value)
     {

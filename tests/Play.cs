@@ -10,7 +10,7 @@ namespace PepsimanMod.Tests;
 // the lobby would, and the body comes out of its pod. Tests drive that body through its input bank.
 public sealed class Play
 {
-    public readonly CharacterBody Body;
+    public CharacterBody Body => User.GetCurrentBody();   // each stage spawns the player anew
     public readonly NetworkUser User;
     public readonly string PodName;       // the vehicle the body arrived in
     public readonly float EjectedAfter;   // seconds from spawn until the pod let the body out by itself
@@ -43,7 +43,6 @@ public sealed class Play
         StandIn.Engine.Run(0.5f);
         Cmd(null, "pregame_start_run");
         Until(() => User.GetCurrentBody(), 10);
-        Body = User.GetCurrentBody();
         PodName = Body.currentVehicle ? Body.currentVehicle.gameObject.name : null;
         float spawned = Time.time;
         Until(() => !Body.currentVehicle && Body.characterMotor.isGrounded, 15);
@@ -68,14 +67,14 @@ public sealed class Play
     public EntityStateMachine Weapon => EntityStateMachine.FindByCustomName(Body.gameObject, "Weapon");
 
     /// <summary>A fresh start for each test: no enemies, no projectiles, idle at the origin facing +z,
-    /// no input, no Fizz, full health, skills ready, default switches.</summary>
+    /// auto-run off, no input, no Fizz, full health, skills ready, default switches.</summary>
     public void Reset()
     {
         foreach (var m in CharacterMaster.readOnlyInstancesList.ToList())
             if (m.teamIndex != TeamIndex.Player) { var b = m.GetBody(); if (b) UObject.Destroy(b.gameObject); UObject.Destroy(m.gameObject); }
         foreach (var p in UObject.FindObjectsOfType<RoR2.Projectile.ProjectileController>()) UObject.Destroy(p.gameObject);
         foreach (var p in UObject.FindObjectsOfType<PepsiPickup>()) UObject.Destroy(p.gameObject);
-        PepsimanPlugin.AutoRun = true;
+        PepsimanPlugin.AutoRun = false;   // stands where put; the auto-run tests switch it on
         PepsimanPlugin.FizzDecay = false;
         var input = Input;
         input.moveVector = Vector3.zero;
@@ -111,6 +110,8 @@ public sealed class Play
         var ai = master.GetComponent<RoR2.CharacterAI.BaseAI>();
         if (ai) ai.enabled = false;
         var body = master.GetBody();
+        body.baseMaxHealth = 1e4f;   // lives through every hit, so each shows as lost health
+        Run(0.1f);
         TeleportHelper.TeleportBody(body, foot);
         return body;
     }

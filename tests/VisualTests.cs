@@ -24,7 +24,7 @@ public class VisualTests
         File.WriteAllText(Path.Combine(g.Dir, "skintest.flag"), "");
         string log = g.Run();
         Assert.Contains("[SkinTest] lobby: 4 skins", log);
-        Assert.Contains("lobby skin 3 (skinPepsimanCocaColaDisplay, applied index 3):\n    PepsimanSuit enabled=True mat=matPepsimanCocaColaSuit", log);
+        Assert.Contains("lobby skin 3 (skinPepsimanCocaColaDisplay, applied index 3):\n    PepsimanSuit enabled=True mat=matPepsimanCocaColaDisplaySuit", log);
         Assert.Contains("body skin index at spawn (loadout asked for 3): 3", log);
         Assert.Contains("body skin 2 (skinPepsimanDrPepper, applied index 2):\n    PepsimanSuit enabled=True mat=matPepsimanDrPepperSuit", log);
         Assert.Contains("[SkinTest] done", log);

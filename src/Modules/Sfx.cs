@@ -95,11 +95,20 @@ namespace PepsimanMod.Modules
                 PepsimanPlugin.Log.LogInfo("[Pepsiman] headless: audio disabled");
                 return;
             }
+            Dictionary<string, string[]> parsed;
+            try
+            {
+                parsed = ParseManifest(File.ReadAllText(manifest));
+            }
+            catch (Exception e)
+            {
+                PepsimanPlugin.Log.LogWarning("[Pepsiman] bad sound manifest at " + manifest + " (" + e.Message + ") - silent");
+                return;
+            }
             if (!NativeMixer.Start())
             {
                 return; // loss of sound never costs the game the mod
             }
-            var parsed = ParseManifest(File.ReadAllText(manifest));
             // Each file loads once even if several roles share it, and it counts once. A missing
             // file is cached as null and not retried.
             var loadedFiles = new Dictionary<string, Clip>();

@@ -43,9 +43,9 @@ namespace PepsimanMod.States.Alt
                 characterMotor.velocity = v;
                 characterMotor.moveDirection = Vector3.zero;
             }
-            // Ticks at 0.25, 0.5 … 1.5, up to six heals of 5% max health (30%). The 1.51 bound
-            // lets float drift still reach the last tick.
-            if (NetworkServer.active && fixedAge >= nextHeal && fixedAge <= 1.51f)
+            // Ticks at 0.25, 0.5 … 1.5, up to six heals of 5% max health (30%). The bound is on the
+            // tick, not on fixedAge, so the last tick still lands when a step passes 1.5 s.
+            if (NetworkServer.active && fixedAge >= nextHeal && nextHeal <= 1.5f)
             {
                 nextHeal += healTick;
                 float frac = 0.05f;

@@ -104,7 +104,6 @@ namespace RoR2
                 if (!h || !h.alive) continue;
                 Vector3 point = ClosestPoint(hb, position);
                 float d2 = (point - position).sqrMagnitude;
-                if (System.Environment.GetEnvironmentVariable("H3DEBUG") != null) System.Console.WriteLine("[blast] " + hb.name + " hc=" + h.name + " at " + hb.transform.position + " point " + point + " d=" + Mathf.Sqrt(d2) + " r=" + radius);
                 if (d2 > r2) continue;
                 if (!PassesTeamAndSelf(h)) continue;
                 if (losType == LoSType.NearestHit && Blocked(point)) continue;

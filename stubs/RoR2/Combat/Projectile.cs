@@ -119,7 +119,6 @@ namespace RoR2.Projectile
         }
         TeamFilter _teamFilter;
         Vector3 lastPosition;
-        bool impacted;
 
         void Awake()
         {
@@ -144,7 +143,6 @@ namespace RoR2.Projectile
         // Sweeps the path travelled this step: the nearest enemy hurtbox or world surface is the impact.
         void FixedUpdate()
         {
-            if (impacted) return;
             Vector3 now = transform.position;
             Vector3 d = now - lastPosition;
             float len = d.magnitude;
@@ -178,7 +176,6 @@ namespace RoR2.Projectile
             }
             lastPosition = now;
             if (float.IsPositiveInfinity(best)) return;
-            impacted = true;
             IProjectileImpactBehavior[] behaviours = GetComponents<IProjectileImpactBehavior>();
             if (behaviours.Length == 0) { Destroy(gameObject); return; }
             foreach (IProjectileImpactBehavior b in behaviours) b.OnProjectileImpact(hit);
@@ -278,7 +275,10 @@ namespace RoR2.Projectile
             if (stopwatch >= lifetime) Explode(transform.position);
         }
 
-        public void OnProjectileImpact(ProjectileImpactInfo impactInfo) => Explode(impactInfo.estimatedPointOfImpact);
+        public void OnProjectileImpact(ProjectileImpactInfo impactInfo)
+        {
+            if (impactInfo.hurtBox ? destroyOnEnemy : destroyOnWorld) Explode(impactInfo.estimatedPointOfImpact);
+        }
 
         public void Explode(Vector3 at)
         {

@@ -230,6 +230,9 @@ namespace RoR2
                 TeleportHelper.TeleportBody(body, exit);
                 if (body.characterMotor) { body.characterMotor.enabled = true; body.characterMotor.velocity = Vector3.zero; }
             }
+            // As the game's seat does on exit, the passenger's body machine returns to its main state.
+            EntityStateMachine machine = EntityStateMachine.FindByCustomName(passenger, "Body");
+            if (machine) machine.SetNextStateToMain();
             onPassengerExit?.Invoke(passenger);
         }
         public void EjectPassenger() => EjectPassenger(passengerBodyObject);
@@ -245,17 +248,25 @@ namespace RoR2
         void LateUpdate() { Hold(); }
     }
 
-    // The survivor pod: holds its passenger, then opens and ejects it after `releaseDelay` seconds.
+    // The survivor pod: holds its passenger; after `releaseDelay` seconds it opens (the model's "Door" child
+    // goes inactive, as the game's release state blows the door off) and lets the passenger out.
     public class SurvivorPodController : MonoBehaviour
     {
         public VehicleSeat vehicleSeat;
         public float releaseDelay = 3f;
         public float age;
+        public bool released;
         void Awake() { if (!vehicleSeat) vehicleSeat = GetComponent<VehicleSeat>(); }
         void FixedUpdate()
         {
             age += Time.fixedDeltaTime;
-            if (age >= releaseDelay && vehicleSeat && vehicleSeat.hasPassenger) vehicleSeat.EjectPassenger();
+            if (released || age < releaseDelay) return;
+            released = true;
+            ModelLocator ml = GetComponent<ModelLocator>();
+            ChildLocator cl = ml && ml.modelTransform ? ml.modelTransform.GetComponent<ChildLocator>() : GetComponent<ChildLocator>();
+            Transform door = cl ? cl.FindChild("Door") : null;
+            if (door) door.gameObject.SetActive(false);
+            if (vehicleSeat && vehicleSeat.hasPassenger) vehicleSeat.EjectPassenger();
         }
     }
 

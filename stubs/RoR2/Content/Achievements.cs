@@ -164,10 +164,9 @@ namespace RoR2.Achievements
         internal void UpdateBodyRequirement()
         {
             if (requiredBodyIndex == BodyIndex.None) return;
-            // With no body (dead, in the pod's absence) the run's chosen survivor counts.
+            // Met while the player's living body is of the required kind; a death breaks it, the next body meets it again.
             CharacterBody body = localUser.cachedBody;
-            NetworkUser user = localUser.currentNetworkUser;
-            bool met = body ? body.bodyIndex == requiredBodyIndex : user && Run.instance && user.bodyIndexPreference == requiredBodyIndex;
+            bool met = body && body.bodyIndex == requiredBodyIndex && (!body.healthComponent || !body.healthComponent.died);
             if (met == meetsBodyRequirement) return;
             meetsBodyRequirement = met;
             if (met) OnBodyRequirementMet(); else OnBodyRequirementBroken();

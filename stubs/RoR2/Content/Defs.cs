@@ -97,10 +97,26 @@ namespace RoR2
                 foreach (SkinDef b in baseSkins) if (b && b != this) b.Apply(modelObject);
             CharacterModel.RendererInfo[] infos = skinDefParams ? skinDefParams.rendererInfos : null;
             if (infos == null || infos.Length == 0 || !modelObject) return;
+            // As the game does, each renderer is found by its path under rootObject, so a skin also fits copies of the model.
+            infos = (CharacterModel.RendererInfo[])infos.Clone();
+            for (int i = 0; i < infos.Length; i++)
+            {
+                infos[i].renderer = Resolve(modelObject, infos[i].renderer);
+                if (infos[i].renderer && infos[i].defaultMaterial) infos[i].renderer.sharedMaterial = infos[i].defaultMaterial;
+            }
             CharacterModel model = modelObject.GetComponentInChildren<CharacterModel>(true);
-            if (model) model.baseRendererInfos = (CharacterModel.RendererInfo[])infos.Clone();
-            foreach (CharacterModel.RendererInfo info in infos)
-                if (info.renderer && info.defaultMaterial) info.renderer.sharedMaterial = info.defaultMaterial;
+            if (model) model.baseRendererInfos = infos;
+        }
+
+        Renderer Resolve(GameObject modelObject, Renderer r)
+        {
+            if (!r || !rootObject || r.transform.IsChildOf(modelObject.transform)) return r;
+            string path = "";
+            Transform t = r.transform;
+            for (; t && t != rootObject.transform; t = t.parent) path = path.Length == 0 ? t.name : t.name + "/" + path;
+            Transform found = !t ? null : path.Length == 0 ? modelObject.transform : modelObject.transform.Find(path);
+            Renderer copy = found ? found.GetComponent(r.GetType()) as Renderer : null;
+            return copy ? copy : r;
         }
     }
 
@@ -150,6 +166,12 @@ namespace RoR2
         {
             public static readonly EquipmentDef Fruit = Make<EquipmentDef>("Fruit", null);
             public static readonly EquipmentDef Meteor = Make<EquipmentDef>("Meteor", e => e.isLunar = true);
+        }
+
+        public static class GameEndings
+        {
+            public static readonly GameEndingDef MainEnding = Make<GameEndingDef>("MainEnding", e => e.isWin = true);
+            public static readonly GameEndingDef StandardLoss = Make<GameEndingDef>("StandardLoss", null);
         }
 
         internal static T Make<T>(string name, Action<T> setup) where T : ScriptableObject

@@ -54,6 +54,7 @@ namespace RoR2
 
         static GameObject holder;
         static Mesh capsuleMesh, cubeMesh;
+        static ItemDisplayRuleSet displayRules;
 
         static bool IsSurvivor(string n) => Array.IndexOf(survivorNames, n) >= 0;
 
@@ -160,6 +161,7 @@ namespace RoR2
             CharacterModel cm = model.gameObject.AddComponent<CharacterModel>();
             cm.body = body;
             cm.baseRendererInfos = infos.ToArray();
+            cm.itemDisplayRuleSet = displayRules ??= DisplayRules();
             var pairs = new List<ChildLocator.NameTransformPair>();
             foreach (var (anchor, y, x) in new[] { ("Head", 0.9f, 0f), ("Chest", 0.7f, 0f), ("Pelvis", 0.5f, 0f), ("HandL", 0.5f, -1f), ("HandR", 0.5f, 1f),
                                                     ("FootL", 0.05f, -0.5f), ("FootR", 0.05f, 0.5f), ("Base", 0f, 0f), ("MuzzleRight", 0.6f, 1f) })
@@ -173,6 +175,25 @@ namespace RoR2
             skin.skinDefParams.rendererInfos = cm.baseRendererInfos;
             model.gameObject.AddComponent<ModelSkinController>().skins = new[] { skin };
             return model;
+        }
+
+        // Item displays on the model's anchors for a few of the game's items and equipment (the others have none).
+        static ItemDisplayRuleSet DisplayRules()
+        {
+            var set = ScriptableObject.CreateInstance<ItemDisplayRuleSet>();
+            set.name = "idrsSurvivor";
+            var groups = new List<ItemDisplayRuleSet.KeyAssetRuleGroup>();
+            foreach (var (key, anchor) in new (Object, string)[] { (RoR2Content.Items.Syringe, "Chest"), (RoR2Content.Items.Hoof, "FootL"),
+                                                                   (RoR2Content.Items.Bear, "Chest"), (RoR2Content.Equipment.Fruit, "HandR") })
+            {
+                GameObject follower = Template("Display" + key.name);
+                Part(follower.transform, "mdl" + key.name, Vector3.zero, Vector3.one * 0.3f, true);
+                var rule = new ItemDisplayRule { ruleType = ItemDisplayRuleType.ParentedPrefab, followerPrefab = follower, childName = anchor,
+                    localPos = new Vector3(0f, 0.1f, 0.1f), localAngles = Vector3.zero, localScale = Vector3.one * 0.3f };
+                groups.Add(new ItemDisplayRuleSet.KeyAssetRuleGroup { keyAsset = key, displayRuleGroup = new DisplayRuleGroup { rules = new[] { rule } } });
+            }
+            set.keyAssetRuleGroups = groups.ToArray();
+            return set;
         }
 
         static GenericSkill Slot(GameObject root, string n, string slot, float recharge)

@@ -37,8 +37,18 @@ namespace RoR2
         BodyIndex displayed = BodyIndex.None;
         uint displayedSkin = uint.MaxValue;
 
-        void Awake() { instance = this; }
-        void OnDestroy() { if (instance == this) instance = null; if (display) Destroy(display); }
+        GameObject lobbyCamera;
+
+        // The character select scene's camera looks at the survivor's stand.
+        void Awake()
+        {
+            instance = this;
+            lobbyCamera = new GameObject("LobbyCamera") { tag = "MainCamera" };
+            lobbyCamera.AddComponent<Camera>();
+            lobbyCamera.transform.position = new Vector3(0f, 1.5f, 0f);
+            lobbyCamera.transform.LookAt(new Vector3(0f, 1f, 5f));
+        }
+        void OnDestroy() { if (instance == this) instance = null; if (display) Destroy(display); if (lobbyCamera) Destroy(lobbyCamera); }
 
         // Character select: the first local player's chosen survivor stands in the lobby, in the profile's skin.
         void Update()
@@ -47,7 +57,7 @@ namespace RoR2
             NetworkUser user = NetworkUser.readOnlyLocalPlayersList[0];
             BodyIndex body = user.bodyIndexPreference;
             UserProfile profile = user.GetUserProfile();
-            uint skin = profile != null ? profile.loadout.bodyLoadoutManager.GetSkinIndex(body) : 0u;
+            uint skin = GameFlow.ChosenSkin(profile, body);
             if (body == displayed && skin == displayedSkin && display) return;
             if (body != displayed || !display)
             {
@@ -80,6 +90,7 @@ namespace RoR2
 
         public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
         public int stageClearCount;
+        public int stagesPerRun = 5;   // charging the last stage's teleporter wins the run
         public float fixedTime;
         public ulong seed;
         public Xoroshiro128Plus runRNG;
@@ -132,16 +143,21 @@ namespace RoR2
         void Start()
         {
             entryTime = Run.instance ? Run.instance.fixedTime : 0f;
+            UserAchievementManager.UpdateAll();   // the achievements see the players' new bodies before the stage begins
             onStageStartGlobal?.Invoke(this);
             onServerStageBegin?.Invoke(this);
         }
         void OnDestroy() { if (instance == this) instance = null; }
 
-        // A charged teleporter sends the run to the next stage.
+        // A charged teleporter sends the run to the next stage; on the run's last stage it ends the run as a win.
         void FixedUpdate()
         {
+            Run run = Run.instance;
             TeleporterInteraction teleporter = TeleporterInteraction.instance;
-            if (Run.instance && teleporter && teleporter.isCharged && teleporter.transform.IsChildOf(transform)) Run.instance.AdvanceStage();
+            if (!run || run.isGameOverServer || !teleporter || !teleporter.isCharged || !teleporter.transform.IsChildOf(transform)) return;
+            if (run.stageClearCount + 1 < run.stagesPerRun) { run.AdvanceStage(); return; }
+            run.stageClearCount++;
+            run.BeginGameOver(RoR2Content.GameEndings.MainEnding);
         }
     }
 
@@ -242,6 +258,14 @@ namespace RoR2
             rig.transform.rotation = Quaternion.LookRotation(body.corePosition - rig.transform.position);
         }
 
+        // The profile's chosen skin for a body, or the default one while the chosen skin is locked for the profile.
+        internal static uint ChosenSkin(UserProfile profile, BodyIndex body)
+        {
+            uint skin = profile != null ? profile.loadout.bodyLoadoutManager.GetSkinIndex(body) : 0u;
+            SkinDef[] skins = SkinCatalog.GetBodySkinDefs(body);
+            return profile != null && skin < skins.Length && profile.HasUnlockable(skins[skin].unlockableDef) ? skin : 0u;
+        }
+
         // The profile's skin and skill variants for this body (a locked variant falls back to the default).
         static void ApplyLoadout(CharacterBody body, UserProfile profile)
         {
@@ -249,12 +273,7 @@ namespace RoR2
             Loadout.BodyLoadoutManager loadout = profile.loadout.bodyLoadoutManager;
             ModelSkinController skins = body.modelLocator && body.modelLocator.modelTransform
                 ? body.modelLocator.modelTransform.GetComponent<ModelSkinController>() : null;
-            if (skins)
-            {
-                int skin = (int)loadout.GetSkinIndex(body.bodyIndex);
-                if (skin >= skins.skins.Length || !profile.HasUnlockable(skins.skins[skin].unlockableDef)) skin = 0;
-                skins.ApplySkin(skin);
-            }
+            if (skins) skins.ApplySkin((int)ChosenSkin(profile, body.bodyIndex));
             GenericSkill[] slots = body.GetComponents<GenericSkill>();
             for (int i = 0; i < slots.Length; i++)
             {
