@@ -1,6 +1,9 @@
+using PepsimanMod.Components;
+using PepsimanMod.Modules;
+
 namespace PepsimanMod.Tests;
 
-// Jobs 30, 3, 34, 35: the model and skins from the placeholder asset bundle, SelfCheck, SkinTest, HeightProbe.
+// Jobs 30, 3, 33, 34, 35: the model and skins from the placeholder asset bundle, SelfCheck, SkinTest, HeightProbe.
 public class VisualTests
 {
     [Fact]
@@ -9,7 +12,12 @@ public class VisualTests
         var g = new Game();
         g.Config("Body", "Height", "5");
         string log = g.Run();
-        Assert.Contains("[Pepsiman] body scaled x1.79 (height 3.40 m", log);
+        Assert.Contains("[Pepsiman] body scaled x1.79 (height 3.40 m, capsule +1.44)", log);
+        // The capsule keeps its bottom, grows with the model, and its radius by the square root.
+        Assert.Contains("[Heights] PepsimanBody capsule h=3.26 r=0.67 center.y=0.72 modelBoundsH~3.40", log);
+        // Item displays re-expressed on the rig's own bones, the sides as the rig has them.
+        Assert.Contains("item displays: 23 anchors, 4 rules re-expressed, 0 left on other anchors (), sides as authored", log);
+        Assert.Contains("item displays: 1 items and 1 equipment without a display (Behemoth,Meteor)", log);
         Assert.Contains("body skins: skinPepsimanDefault, skinPepsimanOriginal, skinPepsimanDrPepper, skinPepsimanCocaCola", log);
         Assert.Contains("display skins: skinPepsimanDefaultDisplay, skinPepsimanOriginalDisplay, skinPepsimanDrPepperDisplay, skinPepsimanCocaColaDisplay", log);
     }
@@ -41,5 +49,51 @@ public class VisualTests
         Assert.Contains("[HeightProbe] CommandoDisplay height=1.82", log);
         Assert.Contains("[HeightProbe] PepsimanDisplay height=2.60", log);
         Assert.Contains("[HeightProbe] done", log);
+    }
+
+    // Job 33: PlayTest drives a run to its end; with podonly.flag only the pod round, which shows the
+    // machine seated on the ground and opening on release.
+    [Fact]
+    public void PlayTestRunsToItsEndAndThePodOpensOnTheGround()
+    {
+        var g = new Game();
+        File.WriteAllText(Path.Combine(g.Dir, "playtest.flag"), "");
+        string log = g.Run();
+        Assert.Contains("[PlayTest] DONE", log);
+        Assert.DoesNotContain("FAIL", log);
+        Assert.NotEmpty(Directory.GetFiles(Path.Combine(g.Dir, "shots"), "pt_*.png"));
+
+        File.WriteAllText(Path.Combine(g.Dir, "podonly.flag"), "");
+        log = g.Run();
+        Assert.Contains("[PlayTest] pod only: done", log);
+        Assert.Contains("gap 0.000, seat-above-ground 1.03, offset 0.00, released True", log);
+    }
+}
+
+// Job 30 in the test process: what the body shows follows its state.
+[Collection("play")]
+public class BodyVisualTests
+{
+    readonly Play p;
+    public BodyVisualTests(Play play) { p = play; p.Reset(); }
+
+    [Fact]
+    public void MuscleFollowsFizzAndTheArmorLightShinesOnlyWhileArmored()
+    {
+        var muscle = p.Body.GetComponentInChildren<FizzMuscle>(true).GetComponentInChildren<UnityEngine.SkinnedMeshRenderer>(true);
+        int shape = muscle.sharedMesh.GetBlendShapeIndex("Muscle");
+        var light = p.Body.transform.Find("PepsimanArmorLight").GetComponent<UnityEngine.Light>();
+        Assert.NotNull(p.Body.GetComponentInChildren<PepsimanChain>(true));
+
+        p.Fizz.Add(6f);
+        p.Run(0.5f);
+        Assert.Equal(100f * 6 / 15, muscle.GetBlendShapeWeight(shape), 1);
+        Assert.False(light.enabled);
+
+        p.Body.AddTimedBuff(Buffs.armored, 0.5f);
+        p.Run(0.2f);
+        Assert.True(light.enabled && light.intensity >= 3.5f);
+        p.Run(0.5f);
+        Assert.False(light.enabled);
     }
 }
