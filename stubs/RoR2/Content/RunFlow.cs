@@ -173,6 +173,13 @@ namespace RoR2
             console.RegisterCommand("host", a => Host(), "Hosts a lobby for the local players.");
             console.RegisterCommand("pregame_start_run", a => { if (PreGameController.instance) PreGameController.instance.StartRun(); }, "Starts the run from the lobby.");
             console.RegisterCommand("quit", a => Application.Quit(), "Quits the game.");
+            // Stands in for the character select screen: the local players pick a survivor by its body name.
+            console.RegisterCommand("select_survivor", a =>
+            {
+                BodyIndex body = a.Count > 0 ? BodyCatalog.FindBodyIndex(a[0]) : BodyIndex.None;
+                if (SurvivorCatalog.GetSurvivorIndexFromBodyIndex(body) == SurvivorIndex.None) { Debug.Log("No survivor with the body " + (a.Count > 0 ? a[0] : "")); return; }
+                foreach (NetworkUser user in NetworkUser.readOnlyLocalPlayersList) user.CmdSetBodyPreference(body);
+            }, "Character select: select_survivor <BodyName>.");
         }
 
         internal static void Host()
