@@ -1,6 +1,6 @@
 namespace PepsimanMod.Tests;
 
-// Jobs 1-4: the loader starts the plugin, the config file, SelfCheck at onLoad, the console commands.
+// Jobs 1, 2 and 4: the loader starts the plugin, the config file, the console commands (SelfCheck: VisualTests).
 public class LoadTests
 {
     [Fact]
@@ -37,16 +37,6 @@ public class LoadTests
 
         game.Config("Unlocks", "ForceUnlockAll", "true");
         Assert.Contains("ForceUnlockAll=True", game.Run());
-    }
-
-    [Fact]
-    public void SelfCheckPassesAllButTheAchievementAndModelChecks()
-    {
-        string log = new Game().Run();
-        Assert.Contains("[SelfCheck] ok    primary: slot, family and skillDef", log);
-        Assert.Contains("[SelfCheck] ok    Body main state is PepsimanMain", log);
-        var fails = log.Split('\n').Where(l => l.Contains("[SelfCheck] FAIL")).ToList();
-        Assert.All(fails, f => Assert.True(f.Contains("achievement") || f.Contains("model"), f));
     }
 
     [Fact]

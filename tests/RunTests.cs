@@ -16,6 +16,11 @@ public class RunTests
         Assert.DoesNotContain("[ParryTest]", game.Run(InARun("pepsiman_parrytest")));
         game.Config("Dev", "DevMode", "true");
         Assert.Contains("[ParryTest] Sweep parried 1", game.Run(InARun("pepsiman_parrytest")));
+        // Config: the denylist's fragments are trimmed, so " LemurianBigFireball" keeps that projectile from being parried.
+        game.Config("Parry", "Denylist", "Lunar, LemurianBigFireball");
+        string log = game.Run(InARun("pepsiman_parrytest"));
+        Assert.Contains("[ParryTest] spawned Prefabs/Projectiles/LemurianBigFireball", log);
+        Assert.Contains("[ParryTest] Sweep parried 0", log);
     }
 
     // Job 31
