@@ -54,6 +54,63 @@ public class AchievementTests
             Assert.True(Profile.HasUnlockable(unlock), unlock);
     }
 
+    // Job 27, the other skill achievements, each earned in one life by doing what it asks, then its unlock granted.
+    [Fact]
+    public void EachSkillAchievementIsEarnedInPlayByItsOwnCondition()
+    {
+        FreshLife();
+        p.Reset();
+        CharacterBody Foe(float x, float z, float hp = 1e4f)
+        {
+            var b = p.Beetle(new Vector3(x, 0f, z));
+            b.baseMaxHealth = hp; b.RecalculateStats(); b.healthComponent.Networkhealth = hp;
+            return b;
+        }
+        for (int i = 0; i < 50; i++) { p.Tap(ref p.Input.jump); Play.Until(() => Current.characterMotor.isGrounded, 3); }   // Hurdler
+        p.Fizz.Add(15f);                                                                       // FizzShake
+        foreach (float x in new[] { -1f, -0.5f, 0f, 0.5f, 1f }) Foe(x, 1.5f, 10f);
+        p.Tap(ref p.Input.jump);
+        p.Run(0.1f);
+        p.Tap(ref p.Input.skill2);            // an uppercut in the air fells five: Roundhouse, SlamDunk
+        p.Run(1.5f);
+
+        p.Reset();
+        foreach (float z in new[] { 2f, 3.5f, 5f, 6.5f, 8f }) Foe(0f, z);
+        p.Tap(ref p.Input.skill3);            // a slide through five: Hurdle
+        p.Run(1f);
+
+        p.Reset();
+        for (int i = 0; i < 8; i++) Foe(i - 3.5f, 8f, 10f);
+        p.Input.aimDirection = new Vector3(0f, -0.2f, 1f);
+        p.Tap(ref p.Input.skill4);
+        p.Run(0.1f);
+        p.Tap(ref p.Input.skill1);            // a machine lands on eight: Lob
+        p.Run(2.5f);
+
+        p.Reset();
+        var far = Foe(0f, 12f);
+        for (int i = 0; i < 10; i++)          // ten ranged hits during uppercuts, each sent back as a can: CanToss
+        {
+            p.Input.aimDirection = (far.corePosition - p.Input.aimOrigin).normalized;
+            Current.skillLocator.secondary.stock = 2;
+            p.Tap(ref p.Input.skill2);
+            Current.healthComponent.TakeDamage(new DamageInfo { damage = 1f, attacker = far.gameObject, position = Current.corePosition });
+            p.Run(1.5f);
+            TeleportHelper.TeleportBody(Current, Vector3.zero);
+        }
+        for (float healed = 0f; healed < 1000f; healed += 0.06f * Current.healthComponent.fullHealth)
+        {                                     // cans picked up until 1000 healed: DrinkBreak
+            var can = UnityEngine.Object.Instantiate(Modules.Prefabs.healthCanPrefab, Current.corePosition, Quaternion.identity);
+            can.GetComponent<PepsiPickup>().owner = Current;
+            p.Run(0.1f);
+        }
+        foreach (string key in new[] { "Hurdler", "FizzShake", "Roundhouse", "SlamDunk", "Hurdle", "Lob", "CanToss", "DrinkBreak" })
+        {
+            Assert.True(Earned("Pepsiman" + key), key);
+            Assert.True(Profile.HasUnlockable("Skills.Pepsiman." + key), key);
+        }
+    }
+
     // Collector: 25 cans by the player's own body; another body's cans don't count.
     [Fact]
     public void ACountedAchievementGrantsAtItsGoalForThePlayersOwnBodyOnly()

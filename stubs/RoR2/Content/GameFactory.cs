@@ -254,7 +254,10 @@ namespace RoR2
             locator.special = Slot(root, n, "Special", 10f);
             EntityStateMachine bodyMachine = root.AddComponent<EntityStateMachine>();
             bodyMachine.customName = "Body";
-            bodyMachine.initialStateType = bodyMachine.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
+            bodyMachine.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
+            // A survivor's body comes in through a spawn state that ends in its main state (the intro itself is left
+            // out): no initial state, so a body spawned without a pod starts in the main state its prefab names.
+            if (!survivor) bodyMachine.initialStateType = bodyMachine.mainStateType;
             EntityStateMachine weapon = root.AddComponent<EntityStateMachine>();
             weapon.customName = "Weapon";
             weapon.initialStateType = weapon.mainStateType = new SerializableEntityStateType(typeof(Idle));
