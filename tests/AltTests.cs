@@ -298,4 +298,38 @@ public class AltRunTests
         Assert.Contains("[Pepsiman] registered 4 Ancient Scepter upgrades", log);
         Assert.Contains("Registered scepter skill PEPSIMAN_SCEPTER_TRUCK_NAME for PepsimanBody (PEPSIMAN_TRUCK_NAME)", log);
     }
+
+    // Jobs 12-24 as the mod's AltTest checks them: every alternate skill and passive, to DONE and quit.
+    [Fact]
+    public void AltTestRunsEveryAlternateToDoneWithoutFail()
+    {
+        var g = new Game();
+        g.Config("Fizz", "DecayOverTime", "true");
+        File.WriteAllText(Path.Combine(g.Dir, "alttest.flag"), "");
+        string log = g.Run();
+        Assert.Contains("[AltTest] DONE", log);
+        Assert.True(log.IndexOf("[AltTest] quitting") > log.IndexOf("[AltTest] DONE"), log);
+        Assert.DoesNotContain("FAIL", log);
+    }
+
+    // Job 26: PlayTest's scepter rounds, the four specials and the Pepsi Machine alone, each to its end.
+    [Fact]
+    public void PlayTestRunsItsScepterRoundsToTheEnd()
+    {
+        string[] logs = new[] { "", "machineonly" }.AsParallel().AsOrdered().Select(extra =>
+        {
+            var g = new Game();
+            g.Config("Dev", "DevMode", "true");
+            foreach (string flag in new[] { "playtest", "scepter", extra }.Where(f => f != ""))
+                File.WriteAllText(Path.Combine(g.Dir, flag + ".flag"), "");
+            return g.Run();
+        }).ToArray();
+        foreach (string log in logs)
+        {
+            Assert.Contains("[PlayTest] scepter tests: done", log);
+            Assert.DoesNotContain("FAIL", log);
+        }
+        Assert.Contains("SCEPTER PEPSIMAN_TRUCK_NAME: skill now 'PEPSIMAN_SCEPTER_TRUCK_NAME'", logs[0]);
+        Assert.Contains("MACHINE scepter: skill 'PEPSIMAN_SCEPTER_MACHINE_NAME'", logs[1]);
+    }
 }

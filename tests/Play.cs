@@ -66,7 +66,7 @@ public sealed class Play
     public InputBankTest Input => Body.inputBank;
     public EntityStateMachine Weapon => EntityStateMachine.FindByCustomName(Body.gameObject, "Weapon");
 
-    /// <summary>A fresh start for each test: no enemies, no projectiles, idle at the origin facing +z,
+    /// <summary>A fresh start for each test: no enemies, no projectiles or machines, idle at the origin facing +z,
     /// auto-run off, no input, no Fizz, full health, skills ready, default switches.</summary>
     public void Reset()
     {
@@ -74,6 +74,7 @@ public sealed class Play
             if (m.teamIndex != TeamIndex.Player) { var b = m.GetBody(); if (b) UObject.Destroy(b.gameObject); UObject.Destroy(m.gameObject); }
         foreach (var p in UObject.FindObjectsOfType<RoR2.Projectile.ProjectileController>()) UObject.Destroy(p.gameObject);
         foreach (var p in UObject.FindObjectsOfType<PepsiPickup>()) UObject.Destroy(p.gameObject);
+        foreach (var m in UObject.FindObjectsOfType<PepsiMachineDrop>()) UObject.Destroy(m.gameObject);
         PepsimanPlugin.AutoRun = false;   // stands where put; the auto-run tests switch it on
         PepsimanPlugin.FizzDecay = false;
         var input = Input;

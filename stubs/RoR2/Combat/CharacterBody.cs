@@ -98,7 +98,7 @@ namespace RoR2
             get
             {
                 Vector3 p = transform.position;
-                if (characterMotor) p.y -= characterMotor.capsuleHeight * 0.5f;
+                if (characterMotor) p.y += characterMotor.capsuleCenterY - characterMotor.capsuleHeight * 0.5f;
                 return p;
             }
         }

@@ -23,6 +23,8 @@ namespace RoR2
         public int jumpCount;
         public float capsuleHeight = 1.82f;
         public float capsuleRadius = 0.5f;
+        // The capsule's centre above the body's position: the capsule's bottom stands on the ground.
+        internal float capsuleCenterY;
         public KinematicCharacterMotor Motor { get; private set; }
         public CharacterBody body { get; private set; }
         bool grounded;
@@ -40,7 +42,7 @@ namespace RoR2
             Motor = GetComponent<KinematicCharacterMotor>();
             if (!Motor) Motor = gameObject.AddComponent<KinematicCharacterMotor>();
             CapsuleCollider capsule = GetComponent<CapsuleCollider>();
-            if (capsule) { capsuleHeight = capsule.height; capsuleRadius = capsule.radius; }
+            if (capsule) { capsuleHeight = capsule.height; capsuleRadius = capsule.radius; capsuleCenterY = capsule.center.y; }
         }
 
         void OnEnable()
@@ -88,11 +90,11 @@ namespace RoR2
             if (!isFlying && velocity.y <= 0f && !(Motor && Motor.MustUnground))
             {
                 float half = capsuleHeight * 0.5f;
-                Vector3 origin = new Vector3(pos.x, pos.y + half, pos.z);
+                Vector3 origin = new Vector3(pos.x, pos.y + capsuleCenterY + half, pos.z);
                 float reach = capsuleHeight + (wasGrounded ? 0.5f : 0.05f);
                 if (Physics.Raycast(origin, Vector3.down, out RaycastHit hit, reach, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 {
-                    pos.y = hit.point.y + half;
+                    pos.y = hit.point.y + half - capsuleCenterY;
                     if (!wasGrounded)
                     {
                         onHitGroundServer?.Invoke(new HitGroundInfo { velocity = velocity, position = pos, isValidForEffect = true });

@@ -15,7 +15,8 @@ namespace RoR2
 {
     internal static partial class GameContent
     {
-        // Body name -> capsule height, radius, base health, base damage, move speed, flies.
+        // Body name -> capsule height, radius, base health, base damage, move speed, flies. The capsule is also the hurt
+        // box, so the Beetle's is its broad shell.
         static readonly Dictionary<string, (float h, float r, float hp, float dmg, float speed, bool flies)> bodyTable = new()
         {
             ["Commando"] = (1.82f, 0.5f, 110f, 12f, 7f, false),
@@ -24,7 +25,7 @@ namespace RoR2
             ["Loader"] = (2.4f, 0.7f, 160f, 12f, 7f, false),
             ["Toolbot"] = (3.2f, 1.2f, 200f, 14f, 7f, false),
             ["Captain"] = (2.1f, 0.6f, 110f, 12f, 7f, false),
-            ["Beetle"] = (1.3f, 0.9f, 80f, 12f, 6f, false),
+            ["Beetle"] = (1.8f, 1.3f, 80f, 12f, 6f, false),
             ["Lemurian"] = (2.2f, 0.9f, 80f, 11f, 6f, false),
             ["Imp"] = (1.6f, 0.5f, 140f, 10f, 13f, false),
             ["Golem"] = (4.5f, 1.6f, 480f, 20f, 5f, false),
