@@ -305,7 +305,7 @@ public class AltRunTests
     {
         var g = new Game();
         g.Config("Fizz", "DecayOverTime", "true");
-        File.WriteAllText(Path.Combine(g.Dir, "alttest.flag"), "");
+        g.Flag("alttest");
         string log = g.Run();
         Assert.Contains("[AltTest] DONE", log);
         Assert.True(log.IndexOf("[AltTest] quitting") > log.IndexOf("[AltTest] DONE"), log);
@@ -316,14 +316,14 @@ public class AltRunTests
     [Fact]
     public void PlayTestRunsItsScepterRoundsToTheEnd()
     {
-        string[] logs = new[] { "", "machineonly" }.AsParallel().AsOrdered().Select(extra =>
-        {
-            var g = new Game();
-            g.Config("Dev", "DevMode", "true");
-            foreach (string flag in new[] { "playtest", "scepter", extra }.Where(f => f != ""))
-                File.WriteAllText(Path.Combine(g.Dir, flag + ".flag"), "");
-            return g.Run();
-        }).ToArray();
+        string[] logs = new[] { new[] { "playtest", "scepter" }, new[] { "playtest", "scepter", "machineonly" } }
+            .AsParallel().AsOrdered().Select(flags =>
+            {
+                var g = new Game();
+                g.Config("Dev", "DevMode", "true");
+                g.Flag(flags);
+                return g.Run();
+            }).ToArray();
         foreach (string log in logs)
         {
             Assert.Contains("[PlayTest] scepter tests: done", log);

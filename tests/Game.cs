@@ -52,6 +52,12 @@ public sealed class Game
     /// <summary>Installs the Ancient Scepter mod (its stand-in) beside the plugins.</summary>
     public void AddScepter() => File.Copy(scepter.Value, Path.Combine(Dir, "AncientScepter.dll"));
 
+    /// <summary>Lays the flag files that start the mod's own test routines (autotest, playtest...) beside the DLL.</summary>
+    public void Flag(params string[] names)
+    {
+        foreach (string name in names) File.WriteAllText(Path.Combine(Dir, name + ".flag"), "");
+    }
+
     /// <summary>Writes a config value before the start, as a player edits the .cfg file.</summary>
     public void Config(string section, string key, string value)
     {

@@ -28,7 +28,7 @@ public class RunTests
     public void AutoTestDrivesARunToDoneWithoutFailAndQuits()
     {
         var game = new Game();
-        File.WriteAllText(Path.Combine(game.Dir, "autotest.flag"), "");
+        game.Flag("autotest");
         string log = game.Run();
         Assert.Contains("[AutoTest] DONE", log);
         Assert.True(log.IndexOf("[AutoTest] quitting") > log.IndexOf("[AutoTest] DONE"), log);

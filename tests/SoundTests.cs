@@ -125,7 +125,7 @@ public class SoundTests
     {
         var g = new Game();
         TonesInto(Path.Combine(g.Dir, "Sounds"));
-        File.WriteAllText(Path.Combine(g.Dir, "autotest.flag"), "");
+        g.Flag("autotest");
         foreach (var (k, v) in audio) g.Config("Audio", k, v);
         capture = Path.Combine(g.Dir, "capture.wav");
         return g;

@@ -29,7 +29,7 @@ public class VisualTests
     public void SkinTestCyclesTheSkinsOnTheDisplayAndTheBody()
     {
         var g = new Game();
-        File.WriteAllText(Path.Combine(g.Dir, "skintest.flag"), "");
+        g.Flag("skintest");
         string log = g.Run();
         Assert.Contains("[SkinTest] lobby: 4 skins", log);
         Assert.Contains("lobby skin 3 (skinPepsimanCocaColaDisplay, applied index 3):\n    PepsimanSuit enabled=True mat=matPepsimanCocaColaDisplaySuit", log);
@@ -44,7 +44,7 @@ public class VisualTests
     public void HeightProbeMeasuresEachDisplay()
     {
         var g = new Game();
-        File.WriteAllText(Path.Combine(g.Dir, "heightprobe.flag"), "");
+        g.Flag("heightprobe");
         string log = g.Run();
         Assert.Contains("[HeightProbe] CommandoDisplay height=1.82", log);
         Assert.Contains("[HeightProbe] PepsimanDisplay height=2.60", log);
@@ -57,13 +57,13 @@ public class VisualTests
     public void PlayTestRunsToItsEndAndThePodOpensOnTheGround()
     {
         var g = new Game();
-        File.WriteAllText(Path.Combine(g.Dir, "playtest.flag"), "");
+        g.Flag("playtest");
         string log = g.Run();
         Assert.Contains("[PlayTest] DONE", log);
         Assert.DoesNotContain("FAIL", log);
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(g.Dir, "shots"), "pt_*.png"));
 
-        File.WriteAllText(Path.Combine(g.Dir, "podonly.flag"), "");
+        g.Flag("podonly");
         log = g.Run();
         Assert.Contains("[PlayTest] pod only: done", log);
         Assert.Contains("gap 0.000, seat-above-ground 1.03, offset 0.00, released True", log);
