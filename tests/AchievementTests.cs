@@ -66,7 +66,13 @@ public class AchievementTests
             b.baseMaxHealth = hp; b.RecalculateStats(); b.healthComponent.Networkhealth = hp;
             return b;
         }
-        for (int i = 0; i < 50; i++) { p.Tap(ref p.Input.jump); Play.Until(() => Current.characterMotor.isGrounded, 3); }   // Hurdler
+        void Jumps(int n) { for (int i = 0; i < n; i++) { p.Tap(ref p.Input.jump); Play.Until(() => Current.characterMotor.isGrounded, 3); } }
+        Jumps(30);
+        FreshLife();
+        p.Reset();
+        Jumps(20);
+        Assert.False(Earned("PepsimanHurdler"), "jumps of an earlier life counted");
+        Jumps(30);                            // 50 in this life: Hurdler
         p.Fizz.Add(15f);                                                                       // FizzShake
         foreach (float x in new[] { -1f, -0.5f, 0f, 0.5f, 1f }) Foe(x, 1.5f, 10f);
         p.Tap(ref p.Input.jump);

@@ -228,6 +228,7 @@ public class AltTests
             Assert.True(special.ExecuteIfReady());
             p.Run(0.5f);
             Assert.Equal(ScepterValues.convoyTrucks, UObject.FindObjectsOfType<PepsiTruck>().Length);
+            Assert.All(UObject.FindObjectsOfType<PepsiTruck>(), t => Assert.Empty(t.GetComponentsInChildren<Collider>(true)));
             p.Run(1f);
             var sticky = beetles.Where(b => b && b.HasBuff(Buffs.stickySoda)).ToList();
             Assert.NotEmpty(sticky);

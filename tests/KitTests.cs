@@ -247,6 +247,9 @@ public class KitTests
         p.Tap(ref p.Input.skill1);                     // confirm
         Assert.IsType<States.PepsiMachine>(p.Weapon.state);
         Assert.Equal(0, p.Fizz.Stacks);
+        Play.Until(() => GameObject.Find("PepsiRing"), 0.8f);
+        var ring = GameObject.Find("PepsiRing").GetComponent<LineRenderer>();
+        Assert.All(Enumerable.Range(0, ring.positionCount).Select(ring.GetPosition), pt => Assert.Equal(ring.GetPosition(0).y, pt.y, 3));
         p.Run(0.8f);
         var drop = UObject.FindObjectOfType<PepsiMachineDrop>();
         Assert.NotNull(drop);

@@ -96,4 +96,15 @@ public class BodyVisualTests
         p.Run(0.5f);
         Assert.False(light.enabled);
     }
+
+    [Fact]
+    public void RunningSidewaysPlaysTheStrafeClipOfThatSide()
+    {
+        var anim = p.Body.GetComponentInChildren<PepsimanAnimator>().GetComponent<UnityEngine.Animator>();
+        foreach (var (side, clip) in new[] { (UnityEngine.Vector3.right, "SprintStrafeR"), (UnityEngine.Vector3.left, "SprintStrafeL") })
+        {
+            for (int i = 0; i < 10; i++) { p.Body.characterMotor.velocity = side * 11f; StandIn.Engine.Frame(); }
+            Assert.True(anim.GetCurrentAnimatorStateInfo(0).IsName(clip), clip);
+        }
+    }
 }

@@ -234,9 +234,8 @@ namespace PepsimanMod.Components
             facing.Normalize();
             float forward = Vector3.Dot(flat.normalized, facing);
             float side = Vector3.Dot(flat.normalized, Vector3.Cross(Vector3.up, facing));
-            // A positive side value means movement toward facing-right, yet it picks the StrafeL
-            // clip; the clip names are kept as they stand.
-            clip = forward > 0.5f ? "SprintForward" : forward < -0.5f ? "SprintBackward" : side > 0f ? "SprintStrafeL" : "SprintStrafeR";
+            // A positive side value means movement toward facing-right, which picks the StrafeR clip.
+            clip = forward > 0.5f ? "SprintForward" : forward < -0.5f ? "SprintBackward" : side > 0f ? "SprintStrafeR" : "SprintStrafeL";
             // Playback speed follows ground speed, 11 maps to 1x, clamped to 0.5 to 1.8.
             speedScale = Mathf.Clamp(speed / 11f, 0.5f, 1.8f);
         }

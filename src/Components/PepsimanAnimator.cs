@@ -227,7 +227,7 @@ namespace PepsimanMod.Components
             look.Normalize();
             float fwd = Vector3.Dot(flat.normalized, look);
             float right = Vector3.Dot(flat.normalized, Vector3.Cross(Vector3.up, look));
-            clip = fwd > 0.5f ? "SprintForward" : fwd < -0.5f ? "SprintBackward" : right > 0f ? "SprintStrafeL" : "SprintStrafeR";
+            clip = fwd > 0.5f ? "SprintForward" : fwd < -0.5f ? "SprintBackward" : right > 0f ? "SprintStrafeR" : "SprintStrafeL";
             // A speed of 11 plays at 1. The scale clamps at 0.5 for 5.5 and below, and at 1.8 for
             // 19.8 and above.
             speedScale = Mathf.Clamp(speed / 11f, 0.5f, 1.8f);

@@ -25,9 +25,9 @@ namespace PepsimanMod.Modules
         {
             var piece = GameObject.CreatePrimitive(type);
             piece.name = name;
-            // Destroy is deferred to the end of the frame, so the collider still exists while the
-            // rest of this setup runs.
-            UnityEngine.Object.Destroy(piece.GetComponent<Collider>());
+            // Removed at once: the prefab is cloned in this same frame, before a deferred Destroy
+            // would run.
+            UnityEngine.Object.DestroyImmediate(piece.GetComponent<Collider>());
             piece.transform.SetParent(parent, false);
             piece.transform.localPosition = pos;
             piece.transform.localScale = scale;

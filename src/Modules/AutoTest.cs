@@ -37,13 +37,12 @@ namespace PepsimanMod.Modules {
             // nothing, so wait for a local user to exist on the new scene first.
             float waited = 0f;
             // Leaves once the pregame controller exists and a local user has joined, or after 40
-            // seconds of frames. Only the controller is rechecked afterwards, and index 0 below
-            // expects a user to be present.
+            // seconds of frames; both are rechecked afterwards, as index 0 below needs the user.
             while ((!PreGameController.instance || NetworkUser.readOnlyLocalPlayersList.Count == 0) && waited < 40f) {
                 waited += Time.deltaTime;
                 yield return null;
             }
-            if (!PreGameController.instance) { Fail("pregame never appeared"); Quit(); yield break; }
+            if (!PreGameController.instance || NetworkUser.readOnlyLocalPlayersList.Count == 0) { Fail("pregame or local user never appeared"); Quit(); yield break; }
             yield return new WaitForSeconds(2f);
 
             // Pick the survivor through the local user.
@@ -232,7 +231,8 @@ namespace PepsimanMod.Modules {
             Vector3 landing = placement.ok ? placement.position : body.footPosition + forward * 8f;
             Log("MACHINE placement ok=" + placement.ok + " at distance " + Vector3.Distance(landing, body.footPosition).ToString("F1"));
 
-            // A healthy flying enemy overhead to prove the fall hits.
+            // A healthy flying enemy overhead to prove the fall hits; 16 m up, it is out of the
+            // landing blast's 11 m reach, so only the fall itself can hurt it.
             CharacterBody wisp = null;
             var card = LegacyResourcesAPI.Load<CharacterSpawnCard>("SpawnCards/CharacterSpawnCards/cscLesserWisp");
             bool cardFound = card;
@@ -241,7 +241,7 @@ namespace PepsimanMod.Modules {
                 var req = new DirectorSpawnRequest(card,
                     new DirectorPlacementRule {
                         placementMode = DirectorPlacementRule.PlacementMode.Direct,
-                        position = landing + Vector3.up * 9f
+                        position = landing + Vector3.up * 16f
                     }, RoR2Application.rng);
                 req.teamIndexOverride = TeamIndex.Monster;
                 req.onSpawnedServer = r => { wispMaster = r.spawnedInstance; };
@@ -308,6 +308,7 @@ namespace PepsimanMod.Modules {
             // Walk into them so the pickup path is what heals.
             float hpA = body.healthComponent.health;
             float barA = body.healthComponent.barrier;
+            float walkStart = Time.time;
             foreach (var c in pickups) {
                 // Cans destroyed on pickup compare as false through Unity's object check and are
                 // skipped.
@@ -318,8 +319,9 @@ namespace PepsimanMod.Modules {
             Log("CANS collected: health " + hpA.ToString("F0") + " -> " + body.healthComponent.health.ToString("F0")
                 + ", barrier " + barA.ToString("F0") + " -> " + body.healthComponent.barrier.ToString("F0")
                 + ", cansLeft=" + Object.FindObjectsOfType<Components.PepsiPickup>().Length);
-            // Health must rise strictly above the 40% value set earlier.
-            if (body.healthComponent.health <= hpA) Fail("health can did not heal");
+            // Health must rise strictly above the 40% value set earlier plus what regen gave during
+            // the walk.
+            if (body.healthComponent.health <= hpA + body.regen * (Time.time - walkStart)) Fail("health can did not heal");
 
             // Bank some Fizz; it must hold while idle.
             fizz.Add(6f);

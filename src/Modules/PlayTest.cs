@@ -42,13 +42,14 @@ namespace PepsimanMod.Modules
             RoR2.Console.instance.SubmitCmd(null, "transition_command \"gamemode ClassicRun; host 0;\"");
             float transitionWaitedSeconds = 0f;
             // Bounded at 40 seconds of accumulated frame time; on timeout the routine carries on
-            // regardless, with whatever state the lobby reached.
+            // with whatever state the lobby reached, unless no local player joined.
             while ((!PreGameController.instance || NetworkUser.readOnlyLocalPlayersList.Count == 0) && transitionWaitedSeconds < 40f)
             {
                 transitionWaitedSeconds += Time.deltaTime;
                 yield return null;
             }
             yield return new WaitForSeconds(2f);
+            if (NetworkUser.readOnlyLocalPlayersList.Count == 0) { Log("FAIL no local player joined"); Application.Quit(); yield break; }
             NetworkUser.readOnlyLocalPlayersList[0].CmdSetBodyPreference(RoR2.BodyCatalog.FindBodyIndex("PepsimanBody"));
             yield return new WaitForSeconds(5f);
             yield return Capture(null, "lobby_screen");

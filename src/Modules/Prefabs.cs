@@ -271,7 +271,7 @@ namespace PepsimanMod.Modules {
 		private static GameObject Box(Transform parent, string name, Vector3 pos, Vector3 scale, Color color, PrimitiveType type = PrimitiveType.Cube) {
 			GameObject box = GameObject.CreatePrimitive(type);
 			box.name = name;
-			Object.Destroy(box.GetComponent<Collider>()); // Colliders are decided per prop, not per piece.
+			Object.DestroyImmediate(box.GetComponent<Collider>()); // Colliders are decided per prop, not per piece.
 			box.transform.SetParent(parent, false);
 			box.transform.localPosition = pos;
 			box.transform.localScale = scale;

@@ -163,9 +163,8 @@ namespace PepsimanMod.Modules
                     (Object)smr && (Object)smr.sharedMaterial);
                 Check("model has Muscle blendshape",
                     (Object)smr && (Object)smr.sharedMesh && smr.sharedMesh.GetBlendShapeIndex("Muscle") >= 0);
-                // Assumes sharedMesh is set whenever smr exists, even if the blendshape check
-                // above failed for a missing mesh.
-                if ((Object)smr != null)
+                // Skipped when the mesh is missing; the blendshape check above has failed then.
+                if ((Object)smr != null && (Object)smr.sharedMesh)
                     log.LogInfo($"[SelfCheck] model bounds {smr.sharedMesh.bounds.size} bones {smr.bones.Length}");
             }
 

@@ -176,7 +176,7 @@ namespace PepsimanMod.Modules
                 Check("model has Muscle blendshape",
                       renderer != null && renderer.sharedMesh
                       && renderer.sharedMesh.GetBlendShapeIndex("Muscle") >= 0);
-                if (renderer != null)
+                if (renderer != null && renderer.sharedMesh)
                 {
                     log.LogInfo("[SelfCheck] model bounds " + renderer.sharedMesh.bounds.size
                                 + " bones " + renderer.bones.Length);

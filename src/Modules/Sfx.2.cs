@@ -251,7 +251,7 @@ namespace PepsimanMod.Modules
             if (body.isPlayerControlled)
             {
                 Play("jingle", body, 1f, 0f, 0f);
-                // The spawn voice is scheduled to begin 0.2 s after the jingle's first clip would
+                // The spawn voice is scheduled to begin 0.2 s after the jingle clip just picked would
                 // end; with no jingle clip it starts after 0.2 s.
                 body.GetComponent<FizzMusic>()?.Invoke("SpawnVoice", ClipLength("jingle") + 0.2f);
             }
@@ -329,11 +329,11 @@ namespace PepsimanMod.Modules
             return list;
         }
 
-        /// <summary>Seconds of the first loaded clip of a role (0 if none or unloaded).</summary>
+        /// <summary>Seconds of the role's clip last picked to play, its first before any (0 if none or unloaded).</summary>
         public static float ClipLength(string role)
         {
             if (!roles.TryGetValue(role, out var list) || list.Length == 0) return 0f;
-            return list[0].length;
+            return list[last.TryGetValue(role, out int pick) ? pick : 0].length;
         }
     }
 }

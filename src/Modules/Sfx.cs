@@ -56,10 +56,10 @@ namespace PepsimanMod.Modules
             return clip;
         }
 
-        /// <summary>Length of a role's first clip in seconds, or 0.</summary>
+        /// <summary>Length of the role's clip last picked to play (its first before any) in seconds, or 0.</summary>
         public static float ClipLength(string role)
         {
-            return roles.TryGetValue(role, out var clips) && clips.Length > 0 ? clips[0].length : 0f;
+            return roles.TryGetValue(role, out var clips) && clips.Length > 0 ? clips[last.TryGetValue(role, out var i) ? i : 0].length : 0f;
         }
 
         public static void Init()

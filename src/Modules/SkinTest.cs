@@ -33,13 +33,14 @@ namespace PepsimanMod.Modules
             RoR2.Console.instance.SubmitCmd(null, "transition_command \"gamemode ClassicRun; host 0;\"", false);
             float t = 0f;
             // This waits up to 40 s of frame time for the lobby and a local user, then continues
-            // either way. The next index needs at least one local user.
+            // either way unless no local user joined, as the next index needs one.
             while ((!PreGameController.instance || NetworkUser.readOnlyLocalPlayersList.Count == 0) && t < 40f)
             {
                 t += Time.deltaTime;
                 yield return null;
             }
             yield return new WaitForSeconds(2f);
+            if (NetworkUser.readOnlyLocalPlayersList.Count == 0) { Log("FAIL no local player joined"); Application.Quit(); yield break; }
             NetworkUser.readOnlyLocalPlayersList[0].CmdSetBodyPreference(BodyCatalog.FindBodyIndex("PepsimanBody"));
             yield return new WaitForSeconds(5f);
 
@@ -88,8 +89,8 @@ namespace PepsimanMod.Modules
                 ", bodyIndex skins in catalog: " + SkinCatalog.GetBodySkinCount(body.bodyIndex));
             // The capture waits until the frame has finished rendering.
             yield return new WaitForEndOfFrame();
-            ScreenCapture.CaptureScreenshot(Path.Combine(
-                Path.GetDirectoryName(PepsimanPlugin.instance.Info.Location), "shots", "skin_body_loadout.png"));
+            ScreenCapture.CaptureScreenshot(Path.Combine(Directory.CreateDirectory(Path.Combine(
+                Path.GetDirectoryName(PepsimanPlugin.instance.Info.Location), "shots")).FullName, "skin_body_loadout.png"));
             yield return new WaitForSeconds(1f);
 
             if (msc) yield return Cycle(msc, "body");
@@ -132,7 +133,6 @@ namespace PepsimanMod.Modules
                 Log(sb.ToString());
                 yield return new WaitForEndOfFrame();
                 string shots = Path.Combine(Path.GetDirectoryName(PepsimanPlugin.instance.Info.Location), "shots");
-                // This also creates the shots folder used by the loadout capture in Routine.
                 // CreateDirectory does nothing if the folder exists.
                 Directory.CreateDirectory(shots);
                 ScreenCapture.CaptureScreenshot(Path.Combine(shots, "skin_" + where + "_" + i + ".png"));

@@ -480,6 +480,13 @@ namespace PepsimanMod.Modules
             base.OnUninstall();
         }
 
+        // The count is for one life: it starts again once the body is lost.
+        public override void OnBodyRequirementBroken()
+        {
+            jumps = 0;
+            base.OnBodyRequirementBroken();
+        }
+
         private void OnJump(RoR2.CharacterBody b)
         {
             // Counts only jumps by a body this client has authority over, and only while the body

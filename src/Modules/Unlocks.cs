@@ -556,6 +556,13 @@ namespace PepsimanMod.Modules
             base.OnUninstall();
         }
 
+        // The count is for one life: it starts again once the body is lost.
+        public override void OnBodyRequirementBroken()
+        {
+            jumps = 0;
+            base.OnBodyRequirementBroken();
+        }
+
         void OnJump(CharacterBody b)
         {
             // hasEffectiveAuthority keeps jumps by bodies this client does not control from
