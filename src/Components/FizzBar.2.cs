@@ -63,11 +63,11 @@ namespace PepsimanMod.Components
             Stretch(fill.rectTransform, 1f);
 
             // 14 ticks split the bar into 15 cells, one per fizz stack.
-            for (int i = 1; i < 15; i++)
+            for (int i = 1; i < StaticValues.maxFizz; i++)
             {
                 Image tick = NewImage("Tick" + i, root, new Color(0f, 0f, 0f, 0.55f));
-                tick.rectTransform.anchorMin = new Vector2(i / 15f, 0f);
-                tick.rectTransform.anchorMax = new Vector2(i / 15f, 1f);
+                tick.rectTransform.anchorMin = new Vector2(i / (float)StaticValues.maxFizz, 0f);
+                tick.rectTransform.anchorMax = new Vector2(i / (float)StaticValues.maxFizz, 1f);
                 tick.rectTransform.sizeDelta = new Vector2(1.5f, 0f);
             }
 
@@ -117,7 +117,7 @@ namespace PepsimanMod.Components
                 return;
             }
 
-            float target = Mathf.Clamp01(body.GetBuffCount(Buffs.fizz) / 15f);
+            float target = Mathf.Clamp01(body.GetBuffCount(Buffs.fizz) / (float)StaticValues.maxFizz);
             // At 2.5 per second, a full 0 to 1 change takes 0.4 s.
             shown = Mathf.MoveTowards(shown, target, 2.5f * Time.deltaTime);
             fill.fillAmount = shown;

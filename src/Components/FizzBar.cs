@@ -64,11 +64,11 @@ namespace PepsimanMod.Components
             fill.fillOrigin = (int)Image.OriginHorizontal.Left;
             Stretch(fill.rectTransform, 1f);
             // 14 ticks at i/15 make 15 segments. Tick 5 sits at one third of the width.
-            for (int i = 1; i < 15; i++)
+            for (int i = 1; i < StaticValues.maxFizz; i++)
             {
                 var tick = NewImage("Tick" + i, root, new Color(0f, 0f, 0f, 0.55f));
-                tick.rectTransform.anchorMin = new Vector2(i / 15f, 0f);
-                tick.rectTransform.anchorMax = new Vector2(i / 15f, 1f);
+                tick.rectTransform.anchorMin = new Vector2(i / (float)StaticValues.maxFizz, 0f);
+                tick.rectTransform.anchorMax = new Vector2(i / (float)StaticValues.maxFizz, 1f);
                 tick.rectTransform.sizeDelta = new Vector2(1.5f, 0f);
             }
             var frame = NewImage("Frame", root, new Color(1f, 1f, 1f, 0f));
@@ -103,7 +103,7 @@ namespace PepsimanMod.Components
             // Resetting shown means a reshown bar refills from empty.
             if (!show) { shown = 0f; return; }
 
-            float target = Mathf.Clamp01(body.GetBuffCount(Buffs.fizz) / 15f);
+            float target = Mathf.Clamp01(body.GetBuffCount(Buffs.fizz) / (float)StaticValues.maxFizz);
             // Moves 2.5 bar-widths per second, so empty to full takes 0.4 s.
             shown = Mathf.MoveTowards(shown, target, 2.5f * Time.deltaTime);
             fill.fillAmount = shown;

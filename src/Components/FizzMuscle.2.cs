@@ -28,7 +28,7 @@ namespace PepsimanMod.Components
             // Looked up lazily because the model's body may not be linked yet at Start.
             if (!body && characterModel) body = characterModel.body;
             // Maps 15 stacks to weight 100; 6 stacks gives 40.
-            float target = body ? 100f * body.GetBuffCount(Buffs.fizz) / 15f : 0f;
+            float target = body ? 100f * body.GetBuffCount(Buffs.fizz) / StaticValues.maxFizz : 0f;
             // 300 per second, so empty to full takes a third of a second.
             weight = Mathf.MoveTowards(weight, target, 300f * Time.deltaTime);
             for (int i = 0; i < smrs.Length; i++)

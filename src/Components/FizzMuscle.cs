@@ -32,7 +32,7 @@ namespace PepsimanMod.Components
             if (!body && characterModel) body = characterModel.body;
             // Weight is linear in stacks, 0–100: 6 stacks give 40. At 300 per second, the full
             // range takes a third of a second.
-            float target = body ? 100f * body.GetBuffCount(Buffs.fizz) / 15f : 0f;
+            float target = body ? 100f * body.GetBuffCount(Buffs.fizz) / StaticValues.maxFizz : 0f;
             weight = Mathf.MoveTowards(weight, target, 300f * Time.deltaTime);
             for (int i = 0; i < smrs.Length; i++)
             {

@@ -81,7 +81,7 @@ namespace PepsimanMod.Components
 
             // A body without a health component is treated as alive.
             bool alive = !body.healthComponent || body.healthComponent.alive;
-            float f = alive ? Mathf.Clamp01(body.GetBuffCount(Buffs.fizz) / 15f) : 0f;
+            float f = alive ? Mathf.Clamp01(body.GetBuffCount(Buffs.fizz) / (float)StaticValues.maxFizz) : 0f;
             // Dead bodies fade to silence; alive ones stay between 30% and full of the music
             // volume.
             float wanted = alive ? Mathf.Lerp(quietestVolume, 1f, f) * Sfx.MusicVolume : 0f;

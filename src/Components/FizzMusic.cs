@@ -67,7 +67,7 @@ namespace PepsimanMod.Components
             if (voice == null) return;
             // A body without a health component counts as alive. A dead one fades to silence.
             bool alive = !body.healthComponent || body.healthComponent.alive;
-            float fizz = alive ? Mathf.Clamp01(body.GetBuffCount(Buffs.fizz) / 15f) : 0f;
+            float fizz = alive ? Mathf.Clamp01(body.GetBuffCount(Buffs.fizz) / (float)StaticValues.maxFizz) : 0f;
             // Runs from 0.3 at no fizz to 1 at full, times the music setting. Half fizz gives
             // 0.65.
             float wantedVolume = alive ? Mathf.Lerp(quietestVolume, 1f, fizz) * Sfx.MusicVolume : 0f;

@@ -29,10 +29,10 @@ namespace PepsimanMod.Components
             fraction -= whole;
             if (whole <= 0) return;
             // Capped at 15; fractions past the cap are lost while full.
-            int now = Mathf.Min(15, Stacks + whole);
+            int now = Mathf.Min(StaticValues.maxFizz, Stacks + whole);
             body.SetBuffCount(Buffs.fizz.buffIndex, now);
             // Raised on every gain that ends at 15, not once per fill.
-            if (now >= 15) AltEvents.RaiseFizzMaxed(body);
+            if (now >= StaticValues.maxFizz) AltEvents.RaiseFizzMaxed(body);
         }
 
         public int ConsumeAll()

@@ -40,9 +40,9 @@ namespace PepsimanMod.Components
             if (whole <= 0) return;
             // Capped at 15. The max event fires on every whole gain that lands at 15, even when
             // already full.
-            int now = Mathf.Min(15, Stacks + whole);
+            int now = Mathf.Min(StaticValues.maxFizz, Stacks + whole);
             body.SetBuffCount(Buffs.fizz.buffIndex, now);
-            if (now >= 15) AltEvents.RaiseFizzMaxed(body);
+            if (now >= StaticValues.maxFizz) AltEvents.RaiseFizzMaxed(body);
         }
 
         /// <summary>Removes and returns the current stack count (special uses this).</summary>
