@@ -67,9 +67,9 @@ namespace PepsimanMod.Components
             sinceGain += Time.fixedDeltaTime;
             // Resetting the decay timer here makes the first loss come a full 0.2 s after the 2 s
             // hold ends.
-            if (sinceGain < 2f || Stacks <= 0) { decayTimer = 0f; return; }
+            if (sinceGain < StaticValues.fizzDecayGrace || Stacks <= 0) { decayTimer = 0f; return; }
             decayTimer += Time.fixedDeltaTime;
-            if (decayTimer >= 0.2f) { decayTimer = 0f; body.RemoveBuff(Buffs.fizz); }
+            if (decayTimer >= StaticValues.fizzDecayInterval) { decayTimer = 0f; body.RemoveBuff(Buffs.fizz); }
         }
     }
 }

@@ -68,8 +68,8 @@ namespace PepsimanMod.Components
             lastLossTime = Time.time;
             // The fraction rounds up: 7 stacks at scale 1 lose ceil(2.33) = 3, and a single stack
             // is always lost.
-            if (armored) LoseStacks(1);
-            else LoseFraction((1f / 3f) * lossScale);
+            if (armored) LoseStacks(StaticValues.fizzLostOnArmoredHit);
+            else LoseFraction(StaticValues.fizzLostOnHit * lossScale);
         }
 
         // --- barrier cap per second ---
@@ -108,13 +108,13 @@ namespace PepsimanMod.Components
             sinceGain += Time.fixedDeltaTime;
             // Decay starts 2 s after the last gain, then takes one stack every 0.2 s. Fifteen
             // stacks are gone 5 s after the last gain.
-            if (sinceGain < 2f || Stacks <= 0)
+            if (sinceGain < StaticValues.fizzDecayGrace || Stacks <= 0)
             {
                 decayTimer = 0f;
                 return;
             }
             decayTimer += Time.fixedDeltaTime;
-            if (decayTimer >= 0.2f)
+            if (decayTimer >= StaticValues.fizzDecayInterval)
             {
                 decayTimer = 0f;
                 body.RemoveBuff(Buffs.fizz);
