@@ -107,13 +107,13 @@ namespace PepsimanMod.Components
                 alreadyHit?.Add(hcomp);
                 // The nth foe scales by 0.6^(n-1), floored at 0.2: 1, 0.6, 0.36, 0.216, then 0.2
                 // for the fifth foe onward.
-                float scale = Mathf.Max(0.2f, Mathf.Pow(0.6f, hurtboxes.Count - 1));
+                float scale = Mathf.Max(StaticValues.multiTargetFloor, Mathf.Pow(StaticValues.multiTargetFalloff, hurtboxes.Count - 1));
                 fizz += hit.fizzPerHit * scale;
                 if (hit.grantBarrier)
                 {
                     // Each foe adds 2.5% of full health as barrier before scaling, so three foes
                     // give 0.025 * (1 + 0.6 + 0.36) = 0.049.
-                    barrier += 0.025f * scale;
+                    barrier += StaticValues.barrierPerHit * scale;
                 }
                 if (hcomp.alive && hcomp.body)
                 {
@@ -133,7 +133,7 @@ namespace PepsimanMod.Components
             {
                 // One strike grants at most 8% of full health, and the budget then limits the
                 // whole combo; the budget is only reduced by what is actually granted.
-                barrier = Mathf.Min(barrier, 0.08f);
+                barrier = Mathf.Min(barrier, StaticValues.barrierSwingCap);
                 if (budget != null)
                 {
                     barrier = Mathf.Min(barrier, budget.remaining);
@@ -144,7 +144,7 @@ namespace PepsimanMod.Components
             if (hit.holdAir)
             {
                 // Air-holding strikes briefly buff the attacker as well as the carried targets.
-                attacker.AddTimedBuff(Buffs.airHold, 0.3f);
+                attacker.AddTimedBuff(Buffs.airHold, StaticValues.airHoldDuration);
             }
 
             return hurtboxes.Count;

@@ -108,10 +108,10 @@ namespace PepsimanMod.Components
                 alreadyHit?.Add(target);
 
                 //Diminishing returns: each further target counts less, down to a floor.
-                float weight = Mathf.Max(0.2f, Mathf.Pow(0.6f, seen.Count - 1));
+                float weight = Mathf.Max(StaticValues.multiTargetFloor, Mathf.Pow(StaticValues.multiTargetFalloff, seen.Count - 1));
                 gain += hit.fizzPerHit * weight;
                 // This is a fraction of full health: three targets give 0.025 × 1.96 = 0.049.
-                if (hit.grantBarrier) barrier += 0.025f * weight;
+                if (hit.grantBarrier) barrier += StaticValues.barrierPerHit * weight;
 
                 if (target.alive && target.body && (hit.carryDuration > 0f || hit.launchSpeed > 0f))
                     CarryTarget.Apply(target.body, attacker, hit.carryDuration, hit.holdAir, hit.launchSpeed);
@@ -126,7 +126,7 @@ namespace PepsimanMod.Components
             {
                 // The order is to scale, cap at 8% of full health, then charge the budget. The
                 // budget is charged before FizzTracker adjusts the amount.
-                barrier = Mathf.Min(barrier * AltHooks.BarrierScale(attacker), 0.08f);
+                barrier = Mathf.Min(barrier * AltHooks.BarrierScale(attacker), StaticValues.barrierSwingCap);
                 if (budget != null)
                 {
                     barrier = Mathf.Min(barrier, budget.remaining);
@@ -136,7 +136,7 @@ namespace PepsimanMod.Components
                 if (barrier > 0f) attacker.healthComponent.AddBarrier(attacker.healthComponent.fullHealth * barrier);
             }
 
-            if (hit.holdAir) attacker.AddTimedBuff(Buffs.airHold, 0.3f);
+            if (hit.holdAir) attacker.AddTimedBuff(Buffs.airHold, StaticValues.airHoldDuration);
 
             return count;
         }
