@@ -64,7 +64,7 @@ namespace PepsimanMod.Components
             // pin it.
             bool keepUp = targetVel.sqrMagnitude > 1f;
             // 5% over the source speed keeps the victim from lagging behind.
-            Vector3 inject = targetVel * 1.05f;
+            Vector3 inject = targetVel * StaticValues.carryLead;
 
             if (motor)
             {

@@ -134,7 +134,7 @@ namespace PepsimanMod.Components
             // Above 1 unit/s of horizontal source speed, the victim is dragged at 1.05 times that
             // speed. Below it, the victim keeps its own drift.
             bool moving = delta.sqrMagnitude > 1f;
-            var drift = delta * 1.05f;
+            var drift = delta * StaticValues.carryLead;
             if (motor)
             {
                 var v = motor.velocity;
