@@ -92,11 +92,11 @@ namespace PepsimanMod.Components
             }
 
             alive = false; // OnTriggerStay ticks more than once before Destroy lands
-            body.healthComponent.HealFraction(0.06f, default(ProcChainMask));
+            body.healthComponent.HealFraction(StaticValues.canHealFraction, default(ProcChainMask));
             AltEvents.RaiseCanCollected(body);
             // The amount is reported from the same 6% fraction, not read back from the health
             // component.
-            AltEvents.RaiseCanHealed(body, body.healthComponent.fullHealth * 0.06f);
+            AltEvents.RaiseCanHealed(body, body.healthComponent.fullHealth * StaticValues.canHealFraction);
             // Removes the can on every client as well as on the server.
             NetworkServer.Destroy(gameObject);
         }
