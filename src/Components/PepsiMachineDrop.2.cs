@@ -168,7 +168,7 @@ namespace PepsimanMod.Components
                 inflictor = gameObject,
                 teamIndex = team,
                 position = transform.position,
-                radius = 11f,
+                radius = StaticValues.machineRadius,
                 falloffModel = BlastAttack.FalloffModel.None,
                 baseDamage = damage,
                 baseForce = 1800f,
@@ -184,7 +184,7 @@ namespace PepsimanMod.Components
             var omni = LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/OmniEffect/OmniExplosionVFX");
             if (omni)
             {
-                EffectManager.SpawnEffect(omni, new EffectData { origin = transform.position, scale = 11f }, true);
+                EffectManager.SpawnEffect(omni, new EffectData { origin = transform.position, scale = StaticValues.machineRadius }, true);
             }
             var groundHit = EntityStates.CaptainSupplyDrop.HitGroundState.effectPrefab;
             if (groundHit)
@@ -243,7 +243,7 @@ namespace PepsimanMod.Components
             for (int i = 0; i < 48; i++)
             {
                 float a = (float)i / 48f * Mathf.PI * 2f;
-                ring.SetPosition(i, transform.position + new Vector3(Mathf.Cos(a), 0.25f, Mathf.Sin(a)) * 11f);
+                ring.SetPosition(i, transform.position + new Vector3(Mathf.Cos(a), 0.25f, Mathf.Sin(a)) * StaticValues.machineRadius);
             }
         }
 

@@ -60,7 +60,7 @@ namespace PepsimanMod.Components
         /// <summary>
         /// Landing blast and telegraph ring radius: 11 at sizeScale 1, 16.5 at sizeScale 1.5.
         /// </summary>
-        private float Radius => 11f * sizeScale;
+        private float Radius => StaticValues.machineRadius * sizeScale;
 
         private void Start()
         {
