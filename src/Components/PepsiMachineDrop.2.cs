@@ -242,7 +242,7 @@ namespace PepsimanMod.Components
             ring.loop = true;
             for (int i = 0; i < 48; i++)
             {
-                float a = (float)i / 48f * Mathf.PI * 2f;
+                float a = i / 48f * Mathf.PI * 2f;
                 ring.SetPosition(i, transform.position + new Vector3(Mathf.Cos(a), 0.25f, Mathf.Sin(a)) * StaticValues.machineRadius);
             }
         }

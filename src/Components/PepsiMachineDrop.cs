@@ -290,7 +290,7 @@ namespace PepsimanMod.Components
             ring.loop = true;
             for (int i = 0; i < 48; i++)
             {
-                float angle = (float)i / 48f * Mathf.PI * 2f;
+                float angle = i / 48f * Mathf.PI * 2f;
                 // The y offset is also multiplied by Radius, so at Radius 11 the ring sits 2.75
                 // above the landing point.
                 ring.SetPosition(i, transform.position + new Vector3(Mathf.Cos(angle), 0.25f, Mathf.Sin(angle)) * Radius);
