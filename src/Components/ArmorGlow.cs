@@ -89,11 +89,10 @@ namespace PepsimanMod.Components
                 burstLoaded = true;
                 burstEffect = LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/OmniEffect/OmniExplosionVFX");
             }
-            var fx = burstEffect;
-            if (fx)
+            if (burstEffect)
             {
                 // transmit is false because every instance runs Update and spawns its own burst.
-                EffectManager.SpawnEffect(fx, new EffectData { origin = body.corePosition, scale = 3f }, false);
+                EffectManager.SpawnEffect(burstEffect, new EffectData { origin = body.corePosition, scale = 3f }, false);
             }
         }
 

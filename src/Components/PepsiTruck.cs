@@ -62,13 +62,12 @@ namespace PepsimanMod.Components
             // tick starts at 0, so the first blast fires on the first server step.
             tick = 0.08f;
 
-            var pos = transform.position;
             var attack = new BlastAttack
             {
                 attacker = ownerObject,
                 inflictor = gameObject,
                 teamIndex = team,
-                position = pos + Vector3.up * 1.4f,
+                position = transform.position + Vector3.up * 1.4f,
                 radius = 3.2f,
                 falloffModel = BlastAttack.FalloffModel.None,
                 baseDamage = damage,
