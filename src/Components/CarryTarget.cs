@@ -128,13 +128,13 @@ namespace PepsimanMod.Components
             }
             // The source's velocity comes from displacement per step. The dt floor avoids dividing
             // by zero.
-            var delta = (source.position - lastSourcePos) / Mathf.Max(dt, 0.0001f);
+            var sourceVelocity = (source.position - lastSourcePos) / Mathf.Max(dt, 0.0001f);
             lastSourcePos = source.position;
-            delta.y = 0f;
+            sourceVelocity.y = 0f;
             // Above 1 unit/s of horizontal source speed, the victim is dragged at 1.05 times that
             // speed. Below it, the victim keeps its own drift.
-            bool moving = delta.sqrMagnitude > 1f;
-            var drift = delta * StaticValues.carryLead;
+            bool moving = sourceVelocity.sqrMagnitude > 1f;
+            var drift = sourceVelocity * StaticValues.carryLead;
             if (motor)
             {
                 var v = motor.velocity;
