@@ -98,8 +98,8 @@ namespace PepsimanMod.Components
 
             if (!found) return radius;
 
-            float shift = Mathf.Sqrt(best);
-            return shift <= radius ? radius : Mathf.Min(max, shift + 0.4f);
+            float distance = Mathf.Sqrt(best);
+            return distance <= radius ? radius : Mathf.Min(max, distance + 0.4f);
         }
 
         /// <summary>
@@ -139,7 +139,7 @@ namespace PepsimanMod.Components
             if (!me || !me.teamComponent) return 0;
 
             var enemies = TeamMask.GetEnemyTeams(me.teamComponent.teamIndex);
-            float range = radius * radius;
+            float radiusSqr = radius * radius;
             int count = 0;
 
             for (int t = 0; t < 6; t++)
@@ -152,7 +152,7 @@ namespace PepsimanMod.Components
                     var member = members[i];
                     var body = member ? member.body : null;
                     if (!body || !IsAirborne(body)) continue;
-                    if ((body.corePosition - center).sqrMagnitude > range) continue;
+                    if ((body.corePosition - center).sqrMagnitude > radiusSqr) continue;
 
                     if (CarryTarget.Apply(body, me, 0.45f, false, 0f, speed)) count++;
                 }
