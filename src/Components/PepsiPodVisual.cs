@@ -310,15 +310,15 @@ namespace PepsimanMod.Components
             //One reading of where things stood the moment the pod opened.
             try
             {
-                var s = seat && seat.seatPosition ? seat.seatPosition.position : transform.position;
-                bool haveBase = visual && FindGround(new Vector3(s.x, s.y + 1f, s.z), s.y, out var g);
+                var seatPos = seat && seat.seatPosition ? seat.seatPosition.position : transform.position;
+                bool onGround = visual && FindGround(new Vector3(seatPos.x, seatPos.y + 1f, seatPos.z), seatPos.y, out _);
                 // Stays 0 when no ground was found under the seat.
                 float landing = 0f;
-                if (haveBase)
+                if (onGround)
                 {
-                    FindGround(new Vector3(s.x, s.y + 1f, s.z), s.y, out landing);
+                    FindGround(new Vector3(seatPos.x, seatPos.y + 1f, seatPos.z), seatPos.y, out landing);
                 }
-                Diag("RELEASE", s, haveBase, landing);
+                Diag("RELEASE", seatPos, onGround, landing);
             }
             catch (Exception e)
             {
