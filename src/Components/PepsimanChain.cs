@@ -101,7 +101,7 @@ namespace PepsimanMod.Components
 
             Vector3 neckPos = neckCollar.position;
             // How far the front of the ring dips below the collar.
-            float sampleUp = 0.075f * worldScale;
+            float frontDip = 0.075f * worldScale;
             float radiusX = 0.118f * worldScale;
             float radiusZ = 0.100f * worldScale;
             Vector3 outX = transform.right;
@@ -125,7 +125,7 @@ namespace PepsimanMod.Components
                 // = 12 at the back with none. k = 6 sits at his right side with 0.5^1.4 ≈ 0.38 of
                 // the dip, about 0.028 at scale 1.
                 Vector3 start = neckPos + outX * (Mathf.Sin(a) * radiusX)
-                              + outZ * (Mathf.Cos(a) * radiusZ) - up * (sampleUp * Mathf.Pow(frontness, 1.4f));
+                              + outZ * (Mathf.Cos(a) * radiusZ) - up * (frontDip * Mathf.Pow(frontness, 1.4f));
 
                 // Snap onto the nearest point of the skin the pose will draw.
                 int bestSrc = 0;
@@ -141,12 +141,12 @@ namespace PepsimanMod.Components
                     }
                 }
 
-                Vector3 lp = norms[bestSrc];
-                Vector3 surface = verts[bestSrc] + lp * (0.00576f * worldScale);
+                Vector3 normal = norms[bestSrc];
+                Vector3 surface = verts[bestSrc] + normal * (0.00576f * worldScale);
                 // Stored relative to the chest bone, so the anchor follows the animated chest each
                 // frame.
                 nodes[k].restLocal = chest.InverseTransformPoint(surface);
-                nodes[k].normalLocal = chest.InverseTransformDirection(lp);
+                nodes[k].normalLocal = chest.InverseTransformDirection(normal);
 
                 // Softest at the front, stiffest at his back.
                 nodes[k].soft = Mathf.Clamp01(frontness * 1.15f);
