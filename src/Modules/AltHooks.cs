@@ -118,11 +118,11 @@ namespace PepsimanMod.Modules
                 {
                     if (fizz) fizz.Add(0.5f);
                 }
-                else if (n.StartsWith("PepsimanLobCan"))
+                else if (n.StartsWith(AltProjectiles.LobName))
                 {
                     if (fizz) fizz.Add(1f);
                 }
-                else if (n.StartsWith("PepsimanCanProjectile"))
+                else if (n.StartsWith(CanProjectile.PrefabName))
                 {
                     AltEvents.RaiseCounterCanHit(attacker);
                 }
