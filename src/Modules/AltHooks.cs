@@ -112,21 +112,21 @@ namespace PepsimanMod.Modules
             // Only the first matching branch runs.
             if (IsPepsiman(attacker) && inflictor)
             {
-                string n = inflictor.name;
+                string inflictorName = inflictor.name;
                 FizzTracker fizz = attacker.GetComponent<FizzTracker>();
-                if (n.StartsWith(AltProjectiles.CanTossName))
+                if (inflictorName.StartsWith(AltProjectiles.CanTossName))
                 {
                     if (fizz) fizz.Add(0.5f);
                 }
-                else if (n.StartsWith(AltProjectiles.LobName))
+                else if (inflictorName.StartsWith(AltProjectiles.LobName))
                 {
                     if (fizz) fizz.Add(1f);
                 }
-                else if (n.StartsWith(CanProjectile.PrefabName))
+                else if (inflictorName.StartsWith(CanProjectile.PrefabName))
                 {
                     AltEvents.RaiseCounterCanHit(attacker);
                 }
-                else if (n.StartsWith("PepsiMachineProp"))
+                else if (inflictorName.StartsWith("PepsiMachineProp"))
                 {
                     // The instance ID lets listeners tell separate machines apart.
                     AltEvents.RaiseMachineHit(attacker, inflictor.GetInstanceID());
