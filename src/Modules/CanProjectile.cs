@@ -63,10 +63,10 @@ namespace PepsimanMod.Modules
             ProjectileSimple simple = prefab.GetComponent<ProjectileSimple>();
             if (simple)
             {
-                simple.desiredForwardSpeed = 90f;
+                simple.desiredForwardSpeed = StaticValues.canShotSpeed;
                 // The lifetime is 80 / 90 ≈ 0.89 s at 90 m/s, so the can flies about 80 m. That
                 // matches the 80 m aim raycast in Fire.
-                simple.lifetime = 80f / 90f;
+                simple.lifetime = StaticValues.canShotRange / StaticValues.canShotSpeed;
             }
             Rigidbody body = prefab.GetComponent<Rigidbody>();
             if (body)
@@ -174,7 +174,7 @@ namespace PepsimanMod.Modules
             // The raycast from the aim origin finds the crosshair point. If that point is more
             // than 3 m from the throw origin, the can is steered toward it. Closer hits keep the
             // raw look direction to avoid extreme angles.
-            if (Physics.Raycast(aim, look, out RaycastHit hit, 80f, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(aim, look, out RaycastHit hit, StaticValues.canShotRange, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore))
             {
                 Vector3 toHit = hit.point - origin;
                 if (toHit.magnitude > 3f)
@@ -190,7 +190,7 @@ namespace PepsimanMod.Modules
                 position = origin + direction * 1f,
                 rotation = Util.QuaternionSafeLookRotation(direction),
                 owner = owner.gameObject,
-                damage = owner.damage * 3f,
+                damage = owner.damage * StaticValues.canShotDamage,
                 force = 600f,
                 crit = owner.RollCrit()
             };
