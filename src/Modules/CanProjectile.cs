@@ -68,11 +68,11 @@ namespace PepsimanMod.Modules
                 // matches the 80 m aim raycast in Fire.
                 simple.lifetime = StaticValues.canShotRange / StaticValues.canShotSpeed;
             }
-            Rigidbody body = prefab.GetComponent<Rigidbody>();
-            if (body)
+            Rigidbody rigidbody = prefab.GetComponent<Rigidbody>();
+            if (rigidbody)
             {
                 // With gravity off, the can flies straight along the aimed direction.
-                body.useGravity = false;
+                rigidbody.useGravity = false;
             }
 
             // give it the can ghost instead
@@ -167,14 +167,14 @@ namespace PepsimanMod.Modules
             // The can is thrown from 0.4 m above the body's core rather than from the camera's aim
             // origin.
             Vector3 origin = owner.corePosition + Vector3.up * 0.4f;
-            Vector3 aim = owner.inputBank.aimOrigin;
+            Vector3 rayOrigin = owner.inputBank.aimOrigin;
             Vector3 look = owner.inputBank.aimDirection;
 
             Vector3 direction = look;
             // The raycast from the aim origin finds the crosshair point. If that point is more
             // than 3 m from the throw origin, the can is steered toward it. Closer hits keep the
             // raw look direction to avoid extreme angles.
-            if (Physics.Raycast(aim, look, out RaycastHit hit, StaticValues.canShotRange, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(rayOrigin, look, out RaycastHit hit, StaticValues.canShotRange, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore))
             {
                 Vector3 toHit = hit.point - origin;
                 if (toHit.magnitude > 3f)
