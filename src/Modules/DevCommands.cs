@@ -124,7 +124,7 @@ namespace PepsimanMod.Modules
             // Only bodies carrying a FizzTracker are changed.
             if (!body || !body.TryGetComponent(out FizzTracker _)) return;
             // 0-15 matches the stack range noted on Buffs.fizz.
-            int wanted = Mathf.Clamp(args.GetArgInt(0), 0, 15);
+            int wanted = Mathf.Clamp(args.GetArgInt(0), 0, StaticValues.maxFizz);
             body.SetBuffCount(Buffs.fizz.buffIndex, wanted);
         }
 
