@@ -366,8 +366,7 @@ namespace PepsimanMod.Modules
                 // The spawn result comes back through this callback, so bodies are only collected
                 // after the one second wait below, not right after TrySpawnObject returns.
                 req.onSpawnedServer = (SpawnCard.SpawnResult r) => { if (r.spawnedInstance) spawned.Add(r.spawnedInstance); };
-                DirectorSpawnRequest request = req;
-                DirectorCore.instance.TrySpawnObject(request);
+                DirectorCore.instance.TrySpawnObject(req);
             }
             yield return new WaitForSeconds(1f);
             foreach (GameObject go in spawned)
