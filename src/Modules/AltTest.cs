@@ -104,10 +104,10 @@ namespace PepsimanMod.Modules
                         " via " + (r.damageInfo != null && r.damageInfo.inflictor ? r.damageInfo.inflictor.name : "?"));
             };
 
-            int fullDef = 0;
+            int variantCount = 0;
             foreach (GenericSkill g in body.GetComponents<GenericSkill>())
-                fullDef += g.skillFamily.variants.Length;
-            Log("body skill slots: " + body.GetComponents<GenericSkill>().Length + ", variants " + fullDef +
+                variantCount += g.skillFamily.variants.Length;
+            Log("body skill slots: " + body.GetComponents<GenericSkill>().Length + ", variants " + variantCount +
                 ", passive in use: " + AltPassive.Of(body));
             if (body.GetComponents<GenericSkill>().Length < 5) Fail("expected 5 skill slots (4 skills + passive)");
 
