@@ -91,12 +91,11 @@ namespace PepsimanMod.Modules {
                 yield return new WaitForSeconds(2f);
             }
             Log("in vehicle after eject: " + ((bool)body.currentVehicle));
-            Vector3 ej = Vector3.up;
             // Crossing up with the flat aim direction gives a horizontal sideways vector, so the
             // body moves 14 units to its side. If the aim points straight up or down, the flat
             // vector normalizes to zero and the teleport stays in place.
             Vector3 fwdFlat = new Vector3(body.inputBank.aimDirection.x, 0f, body.inputBank.aimDirection.z);
-            Vector3 side = Vector3.Cross(ej, fwdFlat.normalized);
+            Vector3 side = Vector3.Cross(Vector3.up, fwdFlat.normalized);
             TeleportHelper.TeleportBody(body, body.footPosition + side * 14f);
             yield return new WaitForSeconds(1.5f);
 
@@ -289,7 +288,7 @@ namespace PepsimanMod.Modules {
                 // have lost more than 1 health.
                 bool hurt = !wisp || !wisp.healthComponent || !wisp.healthComponent.alive || wisp.healthComponent.health < hpBefore - 1f;
                 Log("MACHINE path hit on flying wisp: start=" + hpBefore.ToString("F0")
-                    + " now=" + ((bool)wisp && (bool)wisp.healthComponent ? wisp.healthComponent.health.ToString("F0") : "gone")
+                    + " now=" + (wisp && wisp.healthComponent ? wisp.healthComponent.health.ToString("F0") : "gone")
                     + " hurt=" + hurt);
                 if (!hurt) Fail("flying enemy was not damaged by the falling machine");
             }
