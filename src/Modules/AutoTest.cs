@@ -295,14 +295,14 @@ namespace PepsimanMod.Modules {
 
             // The machine should have taken the Fizz and left cans behind.
             var pickups = Object.FindObjectsOfType<Components.PepsiPickup>();
-            int health = 0, bar = 0;
+            int healthCans = 0, barrierCans = 0;
             // Each can is either a barrier can or a health can. Only health cans are required.
-            foreach (var c in pickups) { if (c.barrier) bar++; else health++; }
+            foreach (var c in pickups) { if (c.barrier) barrierCans++; else healthCans++; }
             Log("MACHINE executed=" + executed + " fizzBefore=" + fizzBefore + " fizzAfter=" + fizz.Stacks
-                + " healthCans=" + health + " barrierCans=" + bar
+                + " healthCans=" + healthCans + " barrierCans=" + barrierCans
                 + " enemyHp=" + HpSummary(beetles));
             if (fizz.Stacks != 0) Fail("machine did not consume Fizz");
-            if (health == 0) Fail("machine dropped no healing cans");
+            if (healthCans == 0) Fail("machine dropped no healing cans");
 
             // Walk into them so the pickup path is what heals.
             float hpA = body.healthComponent.health;
