@@ -126,10 +126,10 @@ namespace PepsimanMod.Modules
             m.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Geometry;
             m.SetOverrideTag("RenderType", "Opaque");
             // Clears texture slots inherited from the base material so only the flat colour shows.
-            foreach (string kw in new[] { "_NormalTex", "_EmTex", "_FlowHeightmap", "_SnowTex" })
+            foreach (string tex in new[] { "_NormalTex", "_EmTex", "_FlowHeightmap", "_SnowTex" })
             {
-                if (m.HasProperty(kw)) {
-                    m.SetTexture(kw, null);
+                if (m.HasProperty(tex)) {
+                    m.SetTexture(tex, null);
                 }
             }
             // Turns off emission, cutout, fresnel, blending and forced specular. _SpecularStrength
