@@ -91,9 +91,9 @@ public static class ItemDisplays
         // the model root's local frame
         bool flip = false;
         // If either upper arm is missing, the sides stay as authored.
-        if (bones.TryGetValue("upper_arm.L", out var shX) && bones.TryGetValue("upper_arm.R", out var shXR))
+        if (bones.TryGetValue("upper_arm.L", out var upperArmL) && bones.TryGetValue("upper_arm.R", out var upperArmR))
         {
-            flip = modelRoot.InverseTransformPoint(shX.position).x > modelRoot.InverseTransformPoint(shXR.position).x;
+            flip = modelRoot.InverseTransformPoint(upperArmL.position).x > modelRoot.InverseTransformPoint(upperArmR.position).x;
         }
 
         var lookup = new List<ChildLocator.NameTransformPair>(locator.transformPairs);
@@ -121,14 +121,14 @@ public static class ItemDisplays
             }
 
             // the original anchor's orientation and scale, relative to the model root
-            var bone0 = locator.FindChild(anchor);
+            var originalAnchor = locator.FindChild(anchor);
             // Without an original anchor, rules are re-expressed as if it had the root's
             // orientation and scale.
             Frame f = new Frame { rot = Quaternion.identity, scale = Vector3.one };
-            if (bone0)
+            if (originalAnchor)
             {
-                f.rot = Quaternion.Inverse(modelRoot.rotation) * bone0.rotation;
-                var bl = bone0.lossyScale;
+                f.rot = Quaternion.Inverse(modelRoot.rotation) * originalAnchor.rotation;
+                var bl = originalAnchor.lossyScale;
                 // Per-axis ratio: an anchor with lossy scale 0.5 under a root at 2 gives 0.25.
                 f.scale = new Vector3(bl.x / modelRoot.lossyScale.x, bl.y / modelRoot.lossyScale.y, bl.z / modelRoot.lossyScale.z);
             }
