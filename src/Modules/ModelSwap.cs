@@ -60,10 +60,10 @@ public static class ModelSwap
         ScaleBody(bodyPrefab, modelRoot);
 
         var visual = modelRoot.Find("PepsimanVisual");
-        var gogo = visual.gameObject;
-        gogo.AddComponent<PepsimanMod.Components.FizzMuscle>();
-        gogo.AddComponent<PepsimanMod.Components.PepsimanChain>();
-        gogo.AddComponent<PepsimanMod.Components.PepsimanAnimator>();
+        var visualObject = visual.gameObject;
+        visualObject.AddComponent<PepsimanMod.Components.FizzMuscle>();
+        visualObject.AddComponent<PepsimanMod.Components.PepsimanChain>();
+        visualObject.AddComponent<PepsimanMod.Components.PepsimanAnimator>();
 
         // Runs after ScaleBody, so the anchor frames and scales read the final sizes.
         ItemDisplays.Setup(modelRoot, visual);
