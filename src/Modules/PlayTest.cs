@@ -207,8 +207,7 @@ namespace PepsimanMod.Modules
                 float groundY = body.footPosition.y;
                 float flyerHp = flyer.healthComponent.health;
                 Log("UPPERCUT vs " + card + ": flyer " + (flyer.footPosition.y - groundY).ToString("F1") + " m above, hp " + flyerHp.ToString("F0"));
-                var slSec = body.skillLocator.secondary;
-                bool usUp = slSec.ExecuteIfReady();
+                bool uppercutExecuted = body.skillLocator.secondary.ExecuteIfReady();
                 float maxY = groundY;
                 // The 2.2 s window is sampled 44 times at 0.05 s. The 0.03 tolerance absorbs float
                 // drift in t, so only the sample near 0.5 s takes the pose.
@@ -219,7 +218,7 @@ namespace PepsimanMod.Modules
                     if (Mathf.Abs(t - 0.5f) < 0.03f) yield return Poses(body, "uppercut_" + card);
                     yield return new WaitForSeconds(0.05f);
                 }
-                Log("UPPERCUT result " + card + ": executed=" + usUp + " bodyRise=" + (maxY - groundY).ToString("F1")
+                Log("UPPERCUT result " + card + ": executed=" + uppercutExecuted + " bodyRise=" + (maxY - groundY).ToString("F1")
                     + " flyerHp " + (flyer && flyer.healthComponent ? flyer.healthComponent.health.ToString("F0") : "dead")
                     + " (was " + flyerHp.ToString("F0") + "), flyerNowY=" + (flyer ? (flyer.footPosition.y - groundY).ToString("F1") : "-"));
                 // The flyer is removed so that it cannot interfere with the next card in the
@@ -315,8 +314,7 @@ namespace PepsimanMod.Modules
                         }
                     }
                     Log("PARRY " + card + " round " + round + ": projectiles alive before swing " + alive + " " + names);
-                    var sl2 = body.skillLocator;
-                    sl2.primary.ExecuteIfReady();
+                    body.skillLocator.primary.ExecuteIfReady();
                     yield return new WaitForSeconds(0.5f);
                     int left = 0;
                     foreach (var p in FindObjectsOfType<RoR2.Projectile.ProjectileController>())
@@ -488,8 +486,7 @@ namespace PepsimanMod.Modules
             // The server callback is preferred for the spawned instance; the return value of
             // TrySpawnObject is only a fallback.
             req.onSpawnedServer = r => master = r.spawnedInstance;
-            var request = req;
-            GameObject res = DirectorCore.instance.TrySpawnObject(request);
+            GameObject res = DirectorCore.instance.TrySpawnObject(req);
             if (!master) master = res;
             CharacterBody body = null;
             // Polls up to 2 s, in 0.1 s steps, for the master to produce a body.
