@@ -366,7 +366,7 @@ namespace PepsimanMod.Modules
                     }
                     Log("MACHINE " + (round == 0 ? "base" : "scepter") + ": skill '" + sl.special.skillDef.skillName + "'");
                     // 15 fizz is added before each cast.
-                    if (fizz) fizz.Add(15f);
+                    if (fizz) fizz.Add(StaticValues.maxFizz);
                     // With a unit flat vector, 0.6 across and 0.8 down is already length 1 and
                     // points about 53 degrees below the horizontal.
                     body.inputBank.aimDirection = (flat * 0.6f + Vector3.down * 0.8f).normalized;
@@ -424,7 +424,7 @@ namespace PepsimanMod.Modules
                     yield return Spawn("cscBeetle", body.footPosition + flat * (6f + i * 2f) + Vector3.Cross(Vector3.up, flat) * ((i - 1.5f) * 2.2f), false, r => e = r);
                     if (e) enemies.Add(e);
                 }
-                if (fizz) fizz.Add(15f);
+                if (fizz) fizz.Add(StaticValues.maxFizz);
                 body.inputBank.aimDirection = (flat * 0.6f + Vector3.down * 0.8f).normalized;
                 yield return new WaitForSeconds(0.3f);
                 // This holds whether the cast started, not whether a placement was confirmed.
