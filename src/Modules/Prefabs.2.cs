@@ -244,7 +244,7 @@ namespace PepsimanMod.Modules
             root.AddComponent<PepsiSpin>();
             // Lasts 25 seconds, well past the machine's 6.85 seconds, so cans stay after the
             // machine is gone.
-            root.AddComponent<DestroyOnTimer>().duration = 25f; // outlives the machine
+            root.AddComponent<DestroyOnTimer>().duration = StaticValues.canLifetime; // outlives the machine
 
             var prefab = PrefabAPI.InstantiateClone(root, name, true);
             Object.Destroy(root);

@@ -261,7 +261,7 @@ namespace PepsimanMod.Modules {
 			root.AddComponent<PepsiSpin>();
 			DestroyOnTimer expiry = root.AddComponent<DestroyOnTimer>();
 			// An uncollected can is removed after 25 seconds.
-			expiry.duration = 25f;
+			expiry.duration = StaticValues.canLifetime;
 
 			GameObject can = PrefabAPI.InstantiateClone(root, name, true);
 			Object.Destroy(root);
