@@ -101,7 +101,7 @@ namespace PepsimanMod.Modules {
 				model.gameObject.AddComponent<PepsiPodVisual>().Setup(visual.transform,
 					dedicated ? 1.25f : 1.1f, skin, cleanSkin);
 			}
-			PepsimanPlugin.Log.LogInfo($"[Pepsiman] spawn pod built ({(dedicated ? "dedicated model" : (bool)podMesh ? "stand-in machine" : "no model")}, {removed} pod meshes removed)");
+			PepsimanPlugin.Log.LogInfo($"[Pepsiman] spawn pod built ({(dedicated ? "dedicated model" : podMesh ? "stand-in machine" : "no model")}, {removed} pod meshes removed)");
 
 			// Reached only when the pod clone was built; if the SurvivorPod load fails the body
 			// keeps the pod inherited from the Commando clone and podPrefab stays null.
