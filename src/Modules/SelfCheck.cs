@@ -224,9 +224,9 @@ namespace PepsimanMod.Modules
                             (i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                         // Heights are taken relative to the prefab root, so they compare directly
                         // with the capsule centre.
-                        var world = smr.transform.TransformPoint(local).y - prefab.transform.position.y;
-                        maxY = Mathf.Max(maxY, world);
-                        minY = Mathf.Min(minY, world);
+                        var height = smr.transform.TransformPoint(local).y - prefab.transform.position.y;
+                        maxY = Mathf.Max(maxY, height);
+                        minY = Mathf.Min(minY, height);
                     }
                 }
                 // With no usable meshes, min and max stay at their starting values and the height
