@@ -47,19 +47,19 @@ namespace PepsimanMod.Modules
 
             // Secondary: uppercut
             var secondary = Create<SkillDef>("PEPSIMAN_SECONDARY", typeof(States.Uppercut), "Weapon",
-                stock: 2, recharge: 4.0f, priority: InterruptPriority.Skill, iconColor: StaticValues.pepsiBlue);
+                stock: StaticValues.uppercutStocks, recharge: StaticValues.uppercutRecharge, priority: InterruptPriority.Skill, iconColor: StaticValues.pepsiBlue);
             secondary.mustKeyPress = true;
             locator.secondary = AddSlot(bodyPrefab, "Secondary", secondary);
 
             // Slide
             var utility = Create<SkillDef>("PEPSIMAN_UTILITY", typeof(States.Slide), "Body",
-                stock: 1, recharge: 5.0f, priority: InterruptPriority.Skill, iconColor: Color.white);
+                stock: 1, recharge: StaticValues.slideCooldown, priority: InterruptPriority.Skill, iconColor: Color.white);
             utility.mustKeyPress = true;
             locator.utility = AddSlot(bodyPrefab, "Utility", utility);
 
             // Special: the cursor-aimed vending machine.
             var special = Create<SkillDef>("PEPSIMAN_SPECIAL", typeof(States.PepsiMachineAim), "Weapon",
-                stock: 1, recharge: 20.0f, priority: InterruptPriority.PrioritySkill, iconColor: StaticValues.pepsiRed);
+                stock: 1, recharge: StaticValues.machineCooldown, priority: InterruptPriority.PrioritySkill, iconColor: StaticValues.pepsiRed);
             special.mustKeyPress = true;
             // With zero stock consumed, activating the special never spends its one charge. The
             // cooldown is driven by beginSkillCooldownOnSkillEnd below instead.

@@ -47,21 +47,21 @@ namespace PepsimanMod.Modules
 
             //secondary: uppercut, 2 charges
             SkillDef secondary = Create<SkillDef>(
-                "PEPSIMAN_SECONDARY", typeof(States.Uppercut), "Weapon", 2, 4f,
+                "PEPSIMAN_SECONDARY", typeof(States.Uppercut), "Weapon", StaticValues.uppercutStocks, StaticValues.uppercutRecharge,
                 EntityStates.InterruptPriority.Skill, StaticValues.pepsiBlue);
             secondary.mustKeyPress = true;
             loc.secondary = AddSlot(bodyPrefab, "Secondary", secondary);
 
             //utility: slide
             SkillDef utility = Create<SkillDef>(
-                "PEPSIMAN_UTILITY", typeof(States.Slide), "Body", 1, 5f,
+                "PEPSIMAN_UTILITY", typeof(States.Slide), "Body", 1, StaticValues.slideCooldown,
                 EntityStates.InterruptPriority.Skill, Color.white);
             utility.mustKeyPress = true;
             loc.utility = AddSlot(bodyPrefab, "Utility", utility);
 
             //special: pepsi machine
             SkillDef special = Create<SkillDef>(
-                "PEPSIMAN_SPECIAL", typeof(States.PepsiMachineAim), "Weapon", 1, 20f,
+                "PEPSIMAN_SPECIAL", typeof(States.PepsiMachineAim), "Weapon", 1, StaticValues.machineCooldown,
                 EntityStates.InterruptPriority.PrioritySkill, StaticValues.pepsiRed);
             special.mustKeyPress = true;
             // Activation needs one stock but spends none.
