@@ -429,11 +429,11 @@ namespace PepsimanMod.Modules
     {
         protected override void OnKill(DamageReport r)
         {
-            var i = r.damageInfo?.inflictor;
+            var inflictor = r.damageInfo?.inflictor;
             // Matched by prefix, so instances whose names gain a suffix still count. A kill with
             // no inflictor is ignored.
-            if (r.attackerBody && IsCurrentBody(r.attackerBody) && i
-                && i.name.StartsWith("PepsiMachineProp"))
+            if (r.attackerBody && IsCurrentBody(r.attackerBody) && inflictor
+                && inflictor.name.StartsWith("PepsiMachineProp"))
                 Add(1, 8);
         }
     }
