@@ -20,7 +20,7 @@ namespace PepsimanMod.States
         private float speed;
         private float tickTimer;
         private HashSet<HealthComponent> hitSet = new HashSet<HealthComponent>();
-        private Melee.BarrierBudget barrierBudget = new Melee.BarrierBudget(0.12f);
+        private Melee.BarrierBudget barrierBudget = new Melee.BarrierBudget(StaticValues.slideBarrierCap);
 
         public override void OnEnter()
         {
@@ -46,7 +46,7 @@ namespace PepsimanMod.States
         {
             base.FixedUpdate();
             // f is slide progress, 0 at entry and 1 at 0.7 s.
-            float f = fixedAge / 0.7f;
+            float f = fixedAge / StaticValues.slideDuration;
             if (isAuthority && characterMotor)
             {
                 // Full speed for the first half, then easing linearly to 55% at the end. At f =
@@ -68,14 +68,14 @@ namespace PepsimanMod.States
                 tickTimer = tickInterval;
                 Melee.Strike(characterBody, characterBody.corePosition + dir * 1.2f, 2.6f, new Melee.Hit
                 {
-                    damageCoefficient = 2.5f,
+                    damageCoefficient = StaticValues.slideDamage,
                     fizzPerHit = 1.5f,
                     carryDuration = 0.55f,
                     holdAir = false,
                     grantBarrier = true
                 }, hitSet, barrierBudget);
             }
-            if (isAuthority && fixedAge >= 0.7f) outer.SetNextStateToMain();
+            if (isAuthority && fixedAge >= StaticValues.slideDuration) outer.SetNextStateToMain();
         }
 
         public override void OnExit()
