@@ -119,7 +119,7 @@ namespace PepsimanMod.States
             if (dir == Vector3.zero) dir = transform.forward;
             if (characterDirection) characterDirection.forward = dir;
             if (NetworkServer.active) characterBody.AddTimedBuff(Buffs.armored, duration + 0.2f);
-            launch = 14f;
+            launch = StaticValues.uppercutLaunch;
             assistTarget = FlyerAssist.FindAbove(characterBody, characterBody.footPosition,
                 dir, PepsimanPlugin.FlyerAssistRange, 2.5f);
             if (assistTarget)
@@ -129,7 +129,7 @@ namespace PepsimanMod.States
                 float gain = assistTarget.corePosition.y - characterBody.footPosition.y;
                 // v = sqrt(2 g h) reaches height h, with 0.5 added as margin. With g = 30 and a
                 // gain of 6: sqrt(2 * 30 * 6.5) ≈ 19.7, inside the 14..24 clamp.
-                launch = Mathf.Clamp(Mathf.Sqrt(2f * g * (gain + 0.5f)), 14f, 24f);
+                launch = Mathf.Clamp(Mathf.Sqrt(2f * g * (gain + 0.5f)), StaticValues.uppercutLaunch, StaticValues.uppercutMaxLaunch);
                 // launch / g is the time to apex, capped at 1.1 s. This is when the chase swing
                 // fires if the player never gets level.
                 chaseEnd = Mathf.Min(chaseMaxTime, launch / g);
@@ -183,11 +183,11 @@ namespace PepsimanMod.States
         {
             Melee.Strike(characterBody, center, radius, new Melee.Hit
             {
-                damageCoefficient = 4f,
+                damageCoefficient = StaticValues.uppercutDamage,
                 fizzPerHit = 2f,
                 carryDuration = 0.6f,
                 holdAir = true,
-                launchSpeed = 14f,
+                launchSpeed = StaticValues.uppercutEnemyLaunch,
                 grantBarrier = true,
                 verticalAssist = true
             }, hitSet);
