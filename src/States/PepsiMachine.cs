@@ -98,7 +98,7 @@ namespace PepsimanMod.States
             PepsiMachineDrop drop = machine.GetComponent<PepsiMachineDrop>();
             drop.ownerObject = gameObject;
             drop.team = GetTeam();
-            drop.damage = damageStat * Mathf.Lerp(6f, 15f, fizz01);
+            drop.damage = damageStat * Mathf.Lerp(StaticValues.machineMinDamage, StaticValues.machineMaxDamage, fizz01);
             drop.crit = RollCrit();
             drop.stacks = stacks;
 
