@@ -86,7 +86,7 @@ namespace PepsimanMod.States
                         float a = i / (float)segments * Mathf.PI * 2f;
                         // The whole vector is scaled by 11, giving an 11 m radius and a ring 0.25
                         // × 11 = 2.75 m above the placement point.
-                        ring.SetPosition(i, placement.position + new Vector3(Mathf.Cos(a), 0.25f, Mathf.Sin(a)) * 11f);
+                        ring.SetPosition(i, placement.position + new Vector3(Mathf.Cos(a), 0.25f, Mathf.Sin(a)) * StaticValues.machineRadius);
                     }
                 }
             }
