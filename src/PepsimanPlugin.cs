@@ -205,7 +205,7 @@ namespace PepsimanMod
                 args.armorAdd += fizz * StaticValues.FizzArmorPerStack(sender.level);
             }
             // Flat 200 armor, added on top of any Fizz armor.
-            if (sender.HasBuff(Modules.Buffs.armored)) args.armorAdd += 200f;   // Arm Barrier
+            if (sender.HasBuff(Modules.Buffs.armored)) args.armorAdd += StaticValues.armorWindowBuff;   // Arm Barrier
 
             Modules.AltHooks.Stats(sender, args);
         }
@@ -224,7 +224,7 @@ namespace PepsimanMod
                 && inf.name.StartsWith("PepsimanCanProjectile", System.StringComparison.Ordinal))
             {
                 // Each damaging can hit gives the thrower 2 Fizz.
-                pepsi.Add(2f);
+                pepsi.Add(StaticValues.canShotFizz);
             }
 
             // These two run for every damaged body, including victims without a FizzTracker.
