@@ -217,14 +217,14 @@ namespace PepsimanMod
             if (report == null || report.damageDealt <= 0f) return;
             if (!report.victimBody) return;
             RoR2.CharacterBody attacker = report.attackerBody;
-            UnityEngine.GameObject inf = report.damageInfo != null ? report.damageInfo.inflictor : null;
+            UnityEngine.GameObject inflictor = report.damageInfo != null ? report.damageInfo.inflictor : null;
             // Uses an ordinal prefix match because Unity appends "(Clone)" to the names of
             // instantiated objects.
-            if (inf && attacker && attacker.TryGetComponent<Components.FizzTracker>(out Components.FizzTracker pepsi)
-                && inf.name.StartsWith("PepsimanCanProjectile", System.StringComparison.Ordinal))
+            if (inflictor && attacker && attacker.TryGetComponent<Components.FizzTracker>(out Components.FizzTracker throwerTracker)
+                && inflictor.name.StartsWith("PepsimanCanProjectile", System.StringComparison.Ordinal))
             {
                 // Each damaging can hit gives the thrower 2 Fizz.
-                pepsi.Add(StaticValues.canShotFizz);
+                throwerTracker.Add(StaticValues.canShotFizz);
             }
 
             // These two run for every damaged body, including victims without a FizzTracker.
