@@ -367,7 +367,7 @@ namespace PepsimanMod.States.Alt
         private bool fired;
 
         public string ClipName => "ThrowMachine";
-        public float FitSeconds => 0.5f;
+        public float FitSeconds => duration;
 
         public override void OnEnter()
         {
