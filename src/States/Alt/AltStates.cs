@@ -326,8 +326,8 @@ namespace PepsimanMod.States.Alt
             {
                 // Five stacks are taken on entry, before the pulse fires at 40%. The stack count
                 // is not checked first.
-                var t = characterBody.GetComponent<FizzTracker>();
-                if (t) t.LoseStacks(5);
+                var tracker = characterBody.GetComponent<FizzTracker>();
+                if (tracker) tracker.LoseStacks(5);
                 characterBody.AddTimedBuff(Buffs.armored, 0.9f);
             }
         }
@@ -486,11 +486,11 @@ namespace PepsimanMod.States.Alt
                     {
                         // Overdrive: held stacks lengthen the buff, then they drain
                         int stacks = ft ? ft.Stacks : 0;
-                        float od = ScepterValues.overdriveBase + ScepterValues.overdrivePerFizz * stacks;
-                        characterBody.AddTimedBuff(Buffs.overdrive, od);
+                        float overdriveDuration = ScepterValues.overdriveBase + ScepterValues.overdrivePerFizz * stacks;
+                        characterBody.AddTimedBuff(Buffs.overdrive, overdriveDuration);
                         OverdriveDrain.Begin(characterBody);
                         AltUtil.Burst(characterBody.corePosition, 6.5f);
-                        PepsimanPlugin.Log.LogInfo($"[Pepsiman] Pepsi Overdrive for {od:F1} s ({stacks} Fizz held)");
+                        PepsimanPlugin.Log.LogInfo($"[Pepsiman] Pepsi Overdrive for {overdriveDuration:F1} s ({stacks} Fizz held)");
                         started = true; // prevent re-trigger
                     }
                     else
