@@ -48,8 +48,7 @@ namespace PepsimanMod.States.Alt
             if (NetworkServer.active && fixedAge >= nextHeal && nextHeal <= 1.5f)
             {
                 nextHeal += healTick;
-                float frac = 0.05f;
-                characterBody.healthComponent.HealFraction(frac, default(ProcChainMask));
+                characterBody.healthComponent.HealFraction(0.05f, default(ProcChainMask));
             }
             if (isAuthority && fixedAge >= 1.5f) outer.SetNextStateToMain();
         }
