@@ -73,15 +73,15 @@ namespace PepsimanMod.States.Alt
                             lanePos = laneHit.point;
 
                         GameObject truck = UnityEngine.Object.Instantiate(AltPrefabs.truck, lanePos, Quaternion.LookRotation(laneDir));
-                        PepsiTruck component = truck.GetComponent<PepsiTruck>();
-                        component.ownerObject = gameObject;
-                        component.team = GetTeam();
+                        PepsiTruck pepsiTruck = truck.GetComponent<PepsiTruck>();
+                        pepsiTruck.ownerObject = gameObject;
+                        pepsiTruck.team = GetTeam();
                         // With 5 Fizz and no Scepter, this is damageStat * (8 + 0.3 * 5) = 9.5x
                         // per truck.
-                        component.damage = damageStat * (8f + perFizz * stacks) * dmgScale;
-                        component.crit = crit;
-                        component.convoy = convoy;
-                        component.forceScale = convoy ? ScepterValues.convoyForceScale : 1f;
+                        pepsiTruck.damage = damageStat * (8f + perFizz * stacks) * dmgScale;
+                        pepsiTruck.crit = crit;
+                        pepsiTruck.convoy = convoy;
+                        pepsiTruck.forceScale = convoy ? ScepterValues.convoyForceScale : 1f;
                         NetworkServer.Spawn(truck);
                     }
                 }
