@@ -91,10 +91,9 @@ namespace PepsimanMod.States
         {
             // Damage example: 9 of 15 stacks gives Lerp(6, 15, 0.6) = 11.4 × damageStat.
             float fizz01 = stacks / (float)StaticValues.maxFizz;
-            Vector3 pos = target + Vector3.up * Prefabs.machineSpawnLift;
 
             // Yaw plus 180 turns the machine to face back toward the caster.
-            GameObject machine = Object.Instantiate(Prefabs.machinePrefab, pos, Quaternion.Euler(0f, characterBody.transform.eulerAngles.y + 180f, 0f));
+            GameObject machine = Object.Instantiate(Prefabs.machinePrefab, target + Vector3.up * Prefabs.machineSpawnLift, Quaternion.Euler(0f, characterBody.transform.eulerAngles.y + 180f, 0f));
             PepsiMachineDrop drop = machine.GetComponent<PepsiMachineDrop>();
             drop.ownerObject = gameObject;
             drop.team = GetTeam();

@@ -74,8 +74,7 @@ namespace PepsimanMod.States
                 {
                     // The hit sphere is centred 1.7 m ahead, with radius 3.1 m for the kick and
                     // 2.7 m for punches.
-                    Vector3 origin = characterBody.corePosition + dir * 1.7f;
-                    Melee.Strike(characterBody, origin, IsKick ? 3.1f : 2.7f, new Melee.Hit
+                    Melee.Strike(characterBody, characterBody.corePosition + dir * 1.7f, IsKick ? 3.1f : 2.7f, new Melee.Hit
                     {
                         damageCoefficient = IsKick ? StaticValues.kickDamage : StaticValues.punchDamage,
                         fizzPerHit = 1f,
