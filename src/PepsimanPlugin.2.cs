@@ -139,7 +139,7 @@ namespace PepsimanMod
                 args.armorAdd += stacks * 1.5f;
             }
             // The armored buff adds a flat 200 armor on top of any fizz armor.
-            if (sender.HasBuff(Buffs.armored)) args.armorAdd += 200f;
+            if (sender.HasBuff(Buffs.armored)) args.armorAdd += StaticValues.armorWindowBuff;
             AltHooks.Stats(sender, args);
         }
 
@@ -155,7 +155,7 @@ namespace PepsimanMod
             if (inflictor && inflictor.name.StartsWith("PepsimanCanProjectile") && report.attackerBody)
             {
                 var f = report.attackerBody.GetComponent<FizzTracker>();
-                if (f) f.Add(2f);
+                if (f) f.Add(StaticValues.canShotFizz);
             }
             AltHooks.OnDamage(report);
             CanProjectile.TryCounter(report);
