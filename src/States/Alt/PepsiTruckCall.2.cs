@@ -46,14 +46,14 @@ namespace PepsimanMod.States.Alt
                         at = h.point;
 
                     GameObject obj = Object.Instantiate(AltPrefabs.truck, at, Quaternion.LookRotation(dir));
-                    PepsiTruck t = obj.GetComponent<PepsiTruck>();
+                    PepsiTruck pepsiTruck = obj.GetComponent<PepsiTruck>();
                     // The owner, team, damage and crit are set before Spawn so the truck starts
                     // with them.
-                    t.ownerObject = gameObject;
-                    t.team = GetTeam();
+                    pepsiTruck.ownerObject = gameObject;
+                    pepsiTruck.team = GetTeam();
                     // With 10 Fizz the truck deals 11 times base damage.
-                    t.damage = damageStat * (8f + 0.3f * fizz);
-                    t.crit = RollCrit();
+                    pepsiTruck.damage = damageStat * (8f + 0.3f * fizz);
+                    pepsiTruck.crit = RollCrit();
                     NetworkServer.Spawn(obj);
                 }
             }
