@@ -84,7 +84,7 @@ public class KitTests
         Hit(null);                                     // inside Balance/FizzLossCooldown
         Assert.Equal(left, p.Fizz.Stacks);
         p.Run(PepsimanPlugin.FizzLossCooldown + 0.05f);
-        p.Body.AddTimedBuff(Buffs.armored, 5f);
+        p.Body.AddTimedBuff(Buffs.armored, 0.5f);
         Hit(null);
         Assert.Equal(left - 1, p.Fizz.Stacks);
     }
