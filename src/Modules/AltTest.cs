@@ -154,7 +154,7 @@ namespace PepsimanMod.Modules
                 // read again after the short wait. Otherwise the added stacks would look like
                 // output from the skill.
                 if (item.Item2 == "PEPSIMAN_SHAKE") { fizz.Add(10f); yield return new WaitForSeconds(0.2f); fizzBefore = fizz.Stacks; }
-                if (item.Item2 == "PEPSIMAN_RUSH") { fizz.Add(15f); yield return new WaitForSeconds(0.2f); fizzBefore = fizz.Stacks; }
+                if (item.Item2 == "PEPSIMAN_RUSH") { fizz.Add(StaticValues.maxFizz); yield return new WaitForSeconds(0.2f); fizzBefore = fizz.Stacks; }
                 if (item.Item2 == "PEPSIMAN_DRINK")
                 {
                     // Drink Break heals, so start it from 40% health.

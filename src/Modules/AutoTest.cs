@@ -199,7 +199,7 @@ namespace PepsimanMod.Modules {
             yield return RefreshBeetles(body, forward, beetles);
 
             // ---- SPECIAL: machine opens, consumes Fizz, falls, smashes ----
-            fizz.Add(15f);
+            fizz.Add(StaticValues.maxFizz);
             yield return new WaitForSeconds(0.2f);
             int fizzBefore = fizz.Stacks;
             // Health drops to 40% of max, for example 110 max gives 44, and barrier to zero. This
