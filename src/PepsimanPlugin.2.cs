@@ -152,7 +152,7 @@ namespace PepsimanMod
             var inflictor = report.damageInfo != null ? report.damageInfo.inflictor : null;
             // Can hits are matched by the inflictor's object name prefix. Renaming the projectile
             // prefab stops the 2 fizz gain.
-            if (inflictor && inflictor.name.StartsWith("PepsimanCanProjectile") && report.attackerBody)
+            if (inflictor && inflictor.name.StartsWith(CanProjectile.PrefabName) && report.attackerBody)
             {
                 var f = report.attackerBody.GetComponent<FizzTracker>();
                 if (f) f.Add(StaticValues.canShotFizz);

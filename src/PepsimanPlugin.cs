@@ -221,7 +221,7 @@ namespace PepsimanMod
             // Uses an ordinal prefix match because Unity appends "(Clone)" to the names of
             // instantiated objects.
             if (inflictor && attacker && attacker.TryGetComponent<Components.FizzTracker>(out Components.FizzTracker throwerTracker)
-                && inflictor.name.StartsWith("PepsimanCanProjectile", System.StringComparison.Ordinal))
+                && inflictor.name.StartsWith(Modules.CanProjectile.PrefabName, System.StringComparison.Ordinal))
             {
                 // Each damaging can hit gives the thrower 2 Fizz.
                 throwerTracker.Add(StaticValues.canShotFizz);
