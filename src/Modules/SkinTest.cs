@@ -89,8 +89,9 @@ namespace PepsimanMod.Modules
                 ", bodyIndex skins in catalog: " + SkinCatalog.GetBodySkinCount(body.bodyIndex));
             // The capture waits until the frame has finished rendering.
             yield return new WaitForEndOfFrame();
-            ScreenCapture.CaptureScreenshot(Path.Combine(Directory.CreateDirectory(Path.Combine(
-                Path.GetDirectoryName(PepsimanPlugin.instance.Info.Location), "shots")).FullName, "skin_body_loadout.png"));
+            string shots = Path.Combine(Path.GetDirectoryName(PepsimanPlugin.instance.Info.Location), "shots");
+            Directory.CreateDirectory(shots);
+            ScreenCapture.CaptureScreenshot(Path.Combine(shots, "skin_body_loadout.png"));
             yield return new WaitForSeconds(1f);
 
             if (msc) yield return Cycle(msc, "body");
